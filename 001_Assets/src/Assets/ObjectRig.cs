@@ -1,0 +1,10 @@
+using UnityEngine;
+
+// This script allows you to parent an object to another object without moving the child.
+public partial class ObjectRig : MonoBehaviour
+{
+    void Start ()
+    {
+        childObj.transform.parent = parentObj.transform;
+    }
+}

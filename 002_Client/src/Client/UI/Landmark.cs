@@ -1,0 +1,7 @@
+namespace TheGreatGame.Client.UI;
+
+public enum Landmark
+{
+    Seat,
+    Market,
+}

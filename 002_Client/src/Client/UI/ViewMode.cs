@@ -1,0 +1,3 @@
+namespace TheGreatGame.Client.View;
+
+public enum ViewMode { Strategy, Lord }
