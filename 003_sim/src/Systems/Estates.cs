@@ -59,7 +59,7 @@ namespace TheGreatGame.Sim.Systems
             float bestMargin = s.PrevailingWage;     // выгоднее, чем работать по найму
             foreach (WorkplaceDef def in Catalog.Workplaces)
             {
-                if (!s.CanBuild(def, onPlot: true) || !InputsTraded(s, def) || BeingBuiltByOthers(s, def, buyer)) continue;
+                if (!s.CanBuild(def, privately: true) || !InputsTraded(s, def) || BeingBuiltByOthers(s, def, buyer)) continue;
                 float margin = Enterprise.MarginPerWorker(s, def, 0f);
                 if (margin > bestMargin) { best = def; bestMargin = margin; }
             }

@@ -197,7 +197,7 @@ namespace TheGreatGame.Sim
         public ConstructionSite StartPrivateConstruction(Settlement s, Household owner, BuildingDef def, float wage)
         {
             if (!s.IsUnlocked(def)) return null;
-            if (def is WorkplaceDef wp && !s.CanBuild(wp, onPlot: true)) return null;
+            if (def is WorkplaceDef wp && !s.CanBuild(wp, privately: true)) return null;
             Plot plot = PlotFor(s, def, null);
             if (plot == null && NeedsPlot(s, def)) return null;
             var site = new ConstructionSite(NextId(), def, wage) { Owner = owner };

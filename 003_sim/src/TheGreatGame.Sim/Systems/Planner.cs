@@ -32,7 +32,7 @@ public static class Planner
                 continue;
             direction *= 1f / direction.Length;
 
-            plan.Roads.Add(new Road(plan.NextId++, RoadKind.MainRoad,
+            plan.Roads.Add(new Road(plan.NextId++, RoadKind.Highway,
                 new List<Spot> { direction * 22f, direction * 330f }, null));
         }
 
@@ -120,7 +120,7 @@ public static class Planner
         var directions = new List<float>();
         foreach (Road road in s.Plan.Roads)
         {
-            if (road.Kind != RoadKind.MainRoad)
+            if (road.Kind != RoadKind.Highway)
                 continue;
             Spot pointing = road.Points[^1];
             directions.Add((float)(Math.Atan2(pointing.Z, pointing.X) * 180.0 / Math.PI));
@@ -135,7 +135,7 @@ public static class Planner
             foreach (float direction in directions)
             {
                 double radians = direction * Math.PI / 180.0;
-                Spot at = new((float)Math.Cos(radians), (float)Math.Sin(radians)) * distance;
+                Spot at = new Spot((float)Math.Cos(radians), (float)Math.Sin(radians)) * distance;
                 var candidate = new Block(0, kind, at, direction, length);
                 if (!Within(candidate) || !IsClear(s.Plan, candidate, out _) || FindLink(s.Plan, candidate) == null)
                     continue;
@@ -345,7 +345,7 @@ public static class Planner
 
                 if (SegmentHitsBlock(road.Points[i - 1], road.Points[i], block, road.Width / 2f))
                 {
-                    problem = road.Kind == RoadKind.MainRoad ? "Квартал перекрывает большую дорогу." : "Квартал перекрывает дорогу.";
+                    problem = road.Kind == RoadKind.Highway ? "Квартал перекрывает большую дорогу." : "Квартал перекрывает дорогу.";
                     return false;
                 }
             }

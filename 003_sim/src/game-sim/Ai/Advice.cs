@@ -1,7 +1,5 @@
 using TheGreatGame.Sim.Content;
 using TheGreatGame.Sim.Economy;
-using TheGreatGame.Sim.Setting;
-using TheGreatGame.Sim.World;
 
 namespace TheGreatGame.Sim.Ai {
     public sealed class Advice {

@@ -1,7 +1,6 @@
 using TheGreatGame.Sim.Content;
 using TheGreatGame.Sim.Economy;
 using TheGreatGame.Sim.Systems;
-using TheGreatGame.Sim.World;
 
 namespace TheGreatGame.Sim.Ai;
 
@@ -20,14 +19,14 @@ public static class Scenarios
             .With(Resource.Wood, 1.2f, 6).With(Resource.Fish, 1.0f, 4).With(Resource.Grain, 0.6f, 3)
             .With(Resource.Clay, 0.8f, 3).With(Resource.Sand, 1.0f, 2)
             .With(Resource.Meat, 1.0f, 3).With(Resource.Fruit, 0.8f, 2),
-            treasury: 300f, militia: 6);
+            treasury: 300f, campCapacity: 6);
         harbour.Lord = LordBot.Generous();
         harbour.X = 0f; harbour.Y = 0f;
 
         var mountain = world.CreateSettlement("Каменная Гора", new Land()
             .With(Resource.Stone, 1.2f, 4).With(Resource.Grain, 1.0f, 6).With(Resource.Wood, 0.5f, 2)
             .With(Resource.Silver, 1.0f, 2).With(Resource.IronOre, 1.0f, 3).With(Resource.Wool, 1.0f, 3),
-            treasury: 300f, militia: 6);
+            treasury: 300f, campCapacity: 6);
         mountain.Lord = LordBot.Greedy();
         mountain.X = 40f; mountain.Y = 0f;
 
@@ -35,7 +34,7 @@ public static class Scenarios
             .With(Resource.Grain, 1.3f, 8).With(Resource.Wood, 0.8f, 3).With(Resource.Clay, 1.0f, 3)
             .With(Resource.Olives, 1.0f, 3).With(Resource.Grapes, 1.0f, 2).With(Resource.Fruit, 1.0f, 3)
             .With(Resource.Wool, 1.0f, 2).With(Resource.Sand, 0.8f, 1),
-            treasury: 300f, militia: 6);
+            treasury: 300f, campCapacity: 6);
         valley.Lord = LordBot.Balanced();
         valley.X = 20f; valley.Y = 30f;
 

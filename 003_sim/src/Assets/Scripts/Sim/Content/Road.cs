@@ -20,7 +20,7 @@ namespace TheGreatGame.Sim
             Block = block;
         }
 
-        public float Width => Kind == RoadKind.Main ? 7f
+        public float Width => Kind == RoadKind.Highway ? 7f
             : Kind == RoadKind.Street ? (Block != null ? Block.StreetWidth : 6f)
             : 5f;
 
