@@ -83,7 +83,7 @@ public sealed class Birds
                 _batch.Add(position, rotation, new Vector3(f.Scale, f.Scale * (1f + wing), f.Scale));
             }
         }
-        _batch.Draw();
+        _batch.Draw(Camera.main);
     }
 
     sealed class Flock

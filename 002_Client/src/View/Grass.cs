@@ -14,7 +14,7 @@ public sealed class Grass
 
     readonly Land3D _land;
     readonly Func<float, float, bool> _occupied;
-    readonly BatchSet _batch = new(castShadows: false);
+    readonly BatchSet _batch = new(shadows: false);
     readonly List<Model> _clumps;
     Vector3 _filledAround = new(float.MaxValue, 0, float.MaxValue);
 

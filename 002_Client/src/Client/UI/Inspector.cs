@@ -104,16 +104,13 @@ namespace TheGreatGame.Client.UI {
         }
 
         public static string ProblemIcon(ProblemKind kind) => kind switch {
-            ProblemKind.Jobless => "jobless",
-            ProblemKind.NoWorkplace => "worker",
             ProblemKind.NoWorkers => "warning",
-            ProblemKind.NoFood => "clock",
-            ProblemKind.NoPlanks => "planks",
-            ProblemKind.NotBuilt => "build",
-            ProblemKind.Unfed => "hunger",
-            ProblemKind.Grumbling => "warning",
-            ProblemKind.Overcrowded => "house",
-            ProblemKind.Camp => "tent",
+            ProblemKind.NoInputs => "clock",
+            ProblemKind.NoMaterials => "planks",
+            ProblemKind.NoBuilders => "build",
+            ProblemKind.Hungry => "hunger",
+            ProblemKind.Unhappy => "warning",
+            ProblemKind.Homeless => "tent",
             _ => "warning"
         };
 
@@ -287,7 +284,7 @@ namespace TheGreatGame.Client.UI {
 
         private static string Temper(Temperament t) => t switch {
             Temperament.Brave => "храбрый",
-            Temperament.Fearful => "робкий",
+            Temperament.Cowardly => "робкий",
             Temperament.Reckless => "безрассудный",
             Temperament.Stubborn => "упрямый",
             _ => "уравновешенный"

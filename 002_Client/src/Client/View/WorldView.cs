@@ -448,9 +448,9 @@ namespace TheGreatGame.Client.View
             if (kit != null && kit.Rocks != null)
                 foreach (var r in kit.Rocks)
                 {
-                    var m = Model.Of(r, level: 1);
+                    var m = Model.Of(r, lod: 1);
                     if (m != null && m.Parts.Count > 0)
-                        rocks.Add((m, Model.Of(r, level: Model.Levels(r) - 1)));
+                        rocks.Add((m, Model.Of(r, lod: Model.Levels(r) - 1)));
                 }
 
             int trees = 0, rockCount = 0, bushCount = 0;
@@ -805,7 +805,7 @@ namespace TheGreatGame.Client.View
                                 Quaternion.identity, new Vector3(0.05f, 0.18f, 0.32f));
                         }
                     else if (fence != null && fence.Parts.Count > 0 && s.Epoch <= 2
-                             && plot.Occupant is House && b.Kind == BlockKind.FencedPlots)
+                             && plot.Occupant is House && b.Kind == BlockKind.Homes)
                     {
                         var gateEnd = at - facing * half - along * half;      // street side
                         var gateFar = at - facing * half + along * half;
@@ -882,7 +882,7 @@ namespace TheGreatGame.Client.View
         {
             return lit
                 ? Model.Of(prefab, Art.LitWindows, "lit", Model.Levels(prefab) - 1)
-                : Model.Of(prefab, level: Model.Levels(prefab) - 1);
+                : Model.Of(prefab, lod: Model.Levels(prefab) - 1);
         }
 
         /// <summary>Glowing window panes on both long walls of a model.</summary>
@@ -1008,14 +1008,11 @@ namespace TheGreatGame.Client.View
                     Field(at, rot, Dimmed(196, 170, 80), Dimmed(150, 130, 60));
                     Hut(at + rot * new Vector3(-12, 0, -12), rot, Dimmed(124, 88, 56), barn: true);
                     break;
-                case Resource.Timber:
-                case Resource.Herbs:
-                case Resource.Berries:
+                case Resource.Fruit:
                 {
                     // A stand of trees on its own patch of ground.
                     _buildings.Add(Art.Cube, Dimmed(110, 120, 60), at + Vector3.up * 0.1f, rot, new Vector3(28, 0.2f, 28));
-                    var green = def.Output == Resource.Timber ? Dimmed(70, 130, 60)
-                              : def.Output == Resource.Herbs ? Dimmed(120, 140, 90) : Dimmed(90, 70, 110);
+                    var green = Dimmed(90, 70, 110);
                     for (int i = 0; i < 16; i++)
                     {
                         var tree = at + rot * new Vector3(i % 4 * 6.5f - 10, 0, i / 4 * 6.5f - 10);
@@ -1039,13 +1036,12 @@ namespace TheGreatGame.Client.View
                         _buildings.Add(Art.Cylinder, Dimmed(140, 100, 64), at + rot * new Vector3(6, 0.5f + (i % 2) * 0.9f, -2 + i * 0.9f),
                                        rot * Quaternion.Euler(0, 0, 90), new Vector3(0.9f, 3f, 0.9f));
                     break;
-                case Resource.Stone: case Resource.Clay: case Resource.Sand: case Resource.IronOre: case Resource.Chalk:
+                case Resource.Stone: case Resource.Clay: case Resource.Sand: case Resource.IronOre:
                 {
                     // A pit in the colour of what it gives.
                     var pit = def.Output == Resource.Clay ? Dimmed(160, 110, 70)
                             : def.Output == Resource.Sand ? Dimmed(214, 196, 140)
                             : def.Output == Resource.IronOre ? Dimmed(110, 80, 70)
-                            : def.Output == Resource.Chalk ? Dimmed(170, 176, 186)
                             : Dimmed(130, 128, 122);
                     _buildings.Add(Art.Cylinder, pit, at + Vector3.up * 0.1f, Quaternion.identity, new Vector3(24, 0.15f, 24));
                     for (int i = 0; i < 6; i++) _buildings.Add(Art.Sphere, pit * 0.85f, at + rot * new Vector3(i * 5 % 14 - 6, 0.8f, i * 9 % 14 - 6),
@@ -1054,7 +1050,7 @@ namespace TheGreatGame.Client.View
                     break;
                 }
                 case Resource.Fish:
-                case Resource.Game:
+                case Resource.Meat:
                     Hut(at, rot, def.Output == Resource.Fish ? Dimmed(110, 120, 130) : Dimmed(90, 70, 50), barn: false);
                     break;
                 default:
@@ -1073,7 +1069,6 @@ namespace TheGreatGame.Client.View
             {
                 case Resource.Flour: case Resource.Bread: return (200, 180, 140);
                 case Resource.Planks: case Resource.Furniture: return (130, 80, 70);
-                case Resource.Chalk: return (190, 160, 70);
                 case Resource.Iron: case Resource.Tools: case Resource.Weapons: case Resource.Armor: return (90, 88, 86);
                 case Resource.Bricks: case Resource.Tiles: case Resource.Pottery: return (160, 90, 60);
                 case Resource.Glass: return (150, 170, 175);
@@ -1159,10 +1154,10 @@ namespace TheGreatGame.Client.View
         {
             switch (def.Output)
             {
-                case Resource.Grain: case Resource.Fish: case Resource.Game: case Resource.Timber:
-                case Resource.Herbs: case Resource.Wood: case Resource.Stone: case Resource.Clay:
-                case Resource.Sand: case Resource.IronOre: case Resource.Chalk: case Resource.Wool:
-                case Resource.Berries:
+                case Resource.Grain: case Resource.Fish: case Resource.Meat:
+                case Resource.Wood: case Resource.Stone: case Resource.Clay:
+                case Resource.Sand: case Resource.IronOre: case Resource.Wool:
+                case Resource.Fruit:
                     return false;
                 default:
                     return true;
@@ -1287,7 +1282,7 @@ namespace TheGreatGame.Client.View
                         Quaternion? facing = null;
                         float leave = 0.235f + 0.07f * ph;
                         float back = 0.665f + 0.08f * jx;
-                        bool guard = p.Employer == s.Retinue || p.Duty == Duty.Guard;
+                        bool guard = p.Employer == s.Retinue;
 
                         if (guard)
                             at = t.Keep + new Vector3(18, 0, -18) + jitter * 8f;

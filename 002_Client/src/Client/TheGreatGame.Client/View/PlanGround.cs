@@ -1,3 +1,4 @@
+using TheGreatGame.Sim;
 using UnityEngine;
 
 namespace TheGreatGame.Client.View;
@@ -68,9 +69,8 @@ public sealed class PlanGround : System.IDisposable
             {
                 float half = plot.Size / 2;
                 if (plot.IsFree) { Outline(plot.At, block.Along, half - 0.6f); continue; }
-                if (plot.Kind == BlockKind.None) continue;
                 Rect(plot.At, block.Along, half - 1, half - 1,
-                    1, plot.Kind == BlockKind.Agrarian ? 0.55f : 0.8f, 2.0f);
+                    1, plot.Kind == BlockKind.Fields ? 0.55f : 0.8f, 2.0f);
             }
 
         _masks.SetPixelData(_pixels, 0, slice);

@@ -85,7 +85,7 @@ namespace TheGreatGame.Client.UI.Panels
                         : string.Join(", ", h.Businesses.Select(w => w.Def.Name)) + (h.Plots > 0 ? $"; {h.Plots} уч." : "");
                     c.Labels[9].text = WorstWorry(Town, h);
                 },
-                empty: "Жителей нет");
+                emptyText: "Жителей нет");
             Root.Add(_table.Root);
             Root.Add(UiKit.Text($"Показаны {MaxRows} самых состоятельных семей.", "hint"));
         }

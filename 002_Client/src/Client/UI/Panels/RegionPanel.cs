@@ -5,7 +5,7 @@ using TheGreatGame.Sim.Ai;
 using TheGreatGame.Sim.Economy;
 using TheGreatGame.Sim.Systems;
 using UnityEngine.UIElements;
-using static UiKit;
+using static TheGreatGame.Client.UI.UiKit;
 
 namespace TheGreatGame.Client.UI.Panels;
 

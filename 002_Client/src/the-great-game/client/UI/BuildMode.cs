@@ -154,7 +154,7 @@ namespace TheGreatGame.Client.UI
             switch (id)
             {
                 case "plan":
-                    foreach (var kind in new[] { BlockKind.Residential, BlockKind.Trade, BlockKind.Country })
+                    foreach (var kind in new[] { BlockKind.Homes, BlockKind.Crafts, BlockKind.Fields })
                     {
                         var k = kind;
                         AddCard(Block.NameOf(kind), KindIcon(kind),
@@ -220,8 +220,8 @@ namespace TheGreatGame.Client.UI
         {
             switch (kind)
             {
-                case BlockKind.Residential: return "homes-block";
-                case BlockKind.Trade: return "workshop";
+                case BlockKind.Homes: return "homes-block";
+                case BlockKind.Crafts: return "workshop";
                 default: return "farm";
             }
         }
@@ -230,8 +230,8 @@ namespace TheGreatGame.Client.UI
         {
             switch (kind)
             {
-                case BlockKind.Residential: return "Участки под дома по обе стороны улицы. Семьи и ваши подряды строят жильё только здесь.";
-                case BlockKind.Trade: return "Большие участки под мастерские и усадьбы.";
+                case BlockKind.Homes: return "Участки под дома по обе стороны улицы. Семьи и ваши подряды строят жильё только здесь.";
+                case BlockKind.Crafts: return "Большие участки под мастерские и усадьбы.";
                 default: return "Широкие полосы земли под поля, сады, вырубки, карьеры и рыбацкие хижины.";
             }
         }
@@ -770,7 +770,7 @@ namespace TheGreatGame.Client.UI
                 + "Строят наёмные работники за плату.");
 
             Section("Свободные участки");
-            foreach (var kind in new[] { BlockKind.Residential, BlockKind.Trade, BlockKind.Country })
+            foreach (var kind in new[] { BlockKind.Homes, BlockKind.Crafts, BlockKind.Fields })
                 _sideBody.Add(UiKit.IconText(KindIcon(kind), Block.NameOf(kind) + ": " + Town.Plan.FreePlots(kind), "side-cost"));
 
             Section("Идут работы");

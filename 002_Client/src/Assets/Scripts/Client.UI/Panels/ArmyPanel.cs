@@ -2,7 +2,7 @@ using System.Linq;
 using TheGreatGame.Sim;
 using TheGreatGame.Sim.Economy;
 using TheGreatGame.Sim.Systems;
-using static UiKit;
+using static TheGreatGame.Client.UI.UiKit;
 using UnityEngine.UIElements;
 
 namespace TheGreatGame.Client.UI.Panels
@@ -112,8 +112,8 @@ namespace TheGreatGame.Client.UI.Panels
         {
             switch (t)
             {
-                case Temperament.Bold: return "храбрый";
-                case Temperament.Timid: return "трусливый";
+                case Temperament.Brave: return "храбрый";
+                case Temperament.Cowardly: return "трусливый";
                 case Temperament.Reckless: return "безрассудный";
                 case Temperament.Stubborn: return "упрямый";
                 default: return "спокойный";
@@ -127,7 +127,7 @@ namespace TheGreatGame.Client.UI.Panels
             _levy.text = s.Levy.Count + " / " + Military.RequiredLevy(s);
             _strength.text = Num(Military.Strength(s));
             _arms.text = Military.ArmsInService(s, false) + " / " + Military.ArmsInService(s, true);
-            _armory.text = Num(s.Stock[Resource.Spears]) + " ор. · " + Num(s.Stock[Resource.Armor]) + " дос.";
+            _armory.text = Num(s.Stock[Resource.Weapons]) + " ор. · " + Num(s.Stock[Resource.Armor]) + " дос.";
 
             _neighbours.Sync(World.Settlements.Where(x => !ReferenceEquals(x, s)));
             _soldiers.Sync(s.Retinue.Workers.Concat(s.Levy)

@@ -3,7 +3,7 @@ using TheGreatGame.Sim;
 using TheGreatGame.Sim.Content;
 using TheGreatGame.Sim.Economy;
 using TheGreatGame.Sim.Systems;
-using static UiKit;
+using static TheGreatGame.Client.UI.UiKit;
 using UnityEngine.UIElements;
 
 namespace TheGreatGame.Client.UI.Panels

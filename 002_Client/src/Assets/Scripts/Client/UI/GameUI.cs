@@ -647,9 +647,9 @@ namespace TheGreatGame.Client.UI
             if (e.Settlement != Game.Player) { Select(7); return; }
             switch (e.Kind)
             {
-                case EventKind.Raid: Select(6); break;
-                case EventKind.Work: Select(4); break;
-                case EventKind.Learn: Select(3); break;
+                case EventKind.War: Select(6); break;
+                case EventKind.Building: Select(4); break;
+                case EventKind.Economy: Select(3); break;
                 case EventKind.People: Select(5); break;
                 default: Select(0); break;
             }
@@ -662,9 +662,9 @@ namespace TheGreatGame.Client.UI
             for (int i = _eventsSeen; i < events.Count; i++)
             {
                 var e = events[i];
-                if (e.Settlement != Game.Player || e.Kind == EventKind.Work || e.Kind == EventKind.Learn) continue;
+                if (e.Settlement != Game.Player || e.Kind == EventKind.Building || e.Kind == EventKind.Economy) continue;
                 Toast(e);
-                if (e.Kind == EventKind.Raid && _pauseOnRaid.value) SetSpeed(0);
+                if (e.Kind == EventKind.War && _pauseOnRaid.value) SetSpeed(0);
             }
             _eventsSeen = events.Count;
         }
@@ -672,7 +672,7 @@ namespace TheGreatGame.Client.UI
         private void Toast(GameEvent e)
         {
             var toast = UiKit.Box("toast", "kind-" + e.Kind.ToString().ToLowerInvariant());
-            toast.Add(UiKit.Text(e.Kind == EventKind.Raid ? "Война" :
+            toast.Add(UiKit.Text(e.Kind == EventKind.War ? "Война" :
                                  e.Kind == EventKind.Epoch ? "Новая эпоха" : "Беда", "toast-title"));
             toast.Add(UiKit.Text(e.Text, "toast-text"));
             toast.RegisterCallback<ClickEvent>(_ => Navigate(e));
@@ -758,7 +758,7 @@ namespace TheGreatGame.Client.UI
             problems.Sort((a, b) => b.Serious.CompareTo(a.Serious));
             foreach (var problem in problems)
             {
-                if (problem.Kind == ProblemKind.NoWork || problem.Kind == ProblemKind.NoFood || !marked.Add(problem.Subject)) continue;
+                if (problem.Kind == ProblemKind.Idle || problem.Kind == ProblemKind.NoInputs || !marked.Add(problem.Subject)) continue;
                 var element = UiKit.Box("problem-mark", problem.Serious ? "serious" : "minor");
                 element.Add(UiKit.Icon(Inspector.ProblemIcon(problem.Kind), "mark-icon"));
                 var captured = problem;
@@ -979,21 +979,21 @@ namespace TheGreatGame.Client.UI
         {
             var land = _world.Land;
             var view = land.OnGround((land.Min + land.Max) / 2f + Quaternion.Euler(0, 15f, 0) * Vector3.forward * 400f);
-            _rig.Frame(view, yaw: 15f, pitch: 14f, back: 900f);
+            _rig.Frame(view, yaw: 15f, pitch: 14f, distance: 900f);
             yield return Shoot(scene, path, frames);
         }
 
         public System.Collections.IEnumerator CaptureTown(RenderTexture scene, string path, int frames = 6)
         {
             var layout = _world.Town(Game.Player);
-            _rig.Frame(layout.Center + new Vector3(10f, 0, 0), yaw: 200f, pitch: 24f, back: 150f);
+            _rig.Frame(layout.Center + new Vector3(10f, 0, 0), yaw: 200f, pitch: 24f, distance: 150f);
             yield return Shoot(scene, path, frames);
         }
 
         public System.Collections.IEnumerator CaptureStreet(RenderTexture scene, string path, int frames = 6)
         {
             var layout = _world.Town(Game.Player);
-            _rig.Frame(layout.Market + new Vector3(-24, 2, 10), yaw: 250f, pitch: 16f, back: 60f);
+            _rig.Frame(layout.Market + new Vector3(-24, 2, 10), yaw: 250f, pitch: 16f, distance: 60f);
             yield return Shoot(scene, path, frames);
         }
 
@@ -1002,7 +1002,7 @@ namespace TheGreatGame.Client.UI
             var layout = _world.Town(Game.Player);
             // Down at work: near one far field at standing height, not a bird's eye a mile up.
             var farm = _world.Land.OnGround(layout.Center + new Vector3(-360f, 0f, 150f));
-            _rig.Frame(farm + Vector3.up * 2f, yaw: 70f, pitch: 9f, back: 38f);
+            _rig.Frame(farm + Vector3.up * 2f, yaw: 70f, pitch: 9f, distance: 38f);
             yield return Shoot(scene, path, frames);
         }
 
@@ -1019,7 +1019,7 @@ namespace TheGreatGame.Client.UI
             if (pick == null) { Debug.Log("[Shots] no building site to show"); yield break; }
             var layout = _world.Town(town);
             var plot = pick.Replaces != null ? layout.PlotOf(pick.Replaces, pick.Replaces.Def) : layout.PlotOf(pick, pick.Def);
-            _rig.Frame(_world.Land.OnGround(plot) + Vector3.up * 3f, yaw: 220f, pitch: 24f, back: 32f);
+            _rig.Frame(_world.Land.OnGround(plot) + Vector3.up * 3f, yaw: 220f, pitch: 24f, distance: 32f);
             Debug.Log($"[Shots] site {pick.Name} at {town.Name}, {(float)pick.LaborDone / pick.Def.LaborDays:P0} done, ready {pick.Ready}");
             yield return Shoot(scene, path, frames);
         }
@@ -1027,7 +1027,7 @@ namespace TheGreatGame.Client.UI
         public System.Collections.IEnumerator CapturePeople(RenderTexture scene, string path, int frames = 6)
         {
             var layout = _world.Town(Game.Player);
-            _rig.Frame(layout.Market + new Vector3(-6, 1, -4), yaw: 300f, pitch: 22f, back: 22f);
+            _rig.Frame(layout.Market + new Vector3(-6, 1, -4), yaw: 300f, pitch: 22f, distance: 22f);
             yield return Shoot(scene, path, frames);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using TheGreatGame.Sim;
-using TheGreatGame.Sim.Buildings;
 using TheGreatGame.Sim.Economy;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -201,18 +200,14 @@ namespace TheGreatGame.Client.UI
                 case Resource.Fish: return "fish";
                 case Resource.Meat: return "meat";
                 case Resource.Bread: return "bread";
-                case Resource.Vegetables:
-                case Resource.Cheese:
                 case Resource.Fruit:
                     return "food";
                 case Resource.Ale: return "ale";
                 case Resource.Wine:
-                case Resource.Mead:
                     return "wine";
                 case Resource.Wood: return "wood";
                 case Resource.Planks: return "planks";
                 case Resource.Stone:
-                case Resource.CutStone:
                     return "stone";
                 case Resource.Clay:
                 case Resource.Bricks:
@@ -314,7 +309,7 @@ namespace TheGreatGame.Client.UI
             /// <param name="columns">Столбец, начинающийся с «#», — ячейка-слот без текста.</param>
             public Table(string[] columns, float[] widths, Func<T, object> key,
                 Action<Cells, T> create, Action<Cells, T> update,
-                string emptyText = "Пусто", string[] headerTips = null)
+                string emptyText = "Пусто", params string[] headerTips)
             {
                 _widths = widths;
                 _key = key;
