@@ -17,7 +17,7 @@ namespace TheGreatGame.Player
 {
     public sealed class Host
     {
-        static readonly string[] Meaningful = { "selected", "active", "bad", "good", "warn", "disabled", "mine", "serious", "open" };
+        static readonly string[] Meaningful = { "selected", "active", "bad", "good", "warn", "disabled", "mine", "serious", "open", "check-ok", "check-bad" };
         readonly TextWriter _out;
         readonly Dictionary<ButtonControl, int> _held = new Dictionary<ButtonControl, int>();
         float _step = 1f / 60f;
