@@ -129,7 +129,7 @@ namespace TheGreatGame.Client.UI.Panels
             int employed = Math.Max(0, s.EmployedCount - s.Retinue.Workers.Count);
             int[] counts =
             {
-                employed, s.UnemployedCount, recruits, Math.Max(0, s.Population - s.WorkerCount),
+                employed, s.UnemployedCount, recruits, Math.Max(0, s.Population - s.WorkerCount - s.Levy.Count),
             };
             _donut.SetData(counts.Select((n, i) => ((float)n, Groups[i].Item2)));
             _legend.Clear();

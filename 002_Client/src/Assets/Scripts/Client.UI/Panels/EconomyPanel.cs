@@ -59,7 +59,7 @@ namespace TheGreatGame.Client.UI.Panels
                 Refresh();
             }, "btn-small", "act-lease"));
 
-            actions.Add(Button("Простой", () => ToggleIdle(w), "btn-small", "act-idle"));
+            actions.Add(Button("Простой", () => { ToggleIdle(w); Refresh(); }, "btn-small", "act-idle"));
 
             actions.Add(Button("Снести", () =>
             {
