@@ -55,7 +55,11 @@ namespace TheGreatGame.Player
                     for (int i = 0, n = (int)F(0); i < n && !Application.quitting; i++) Frame();
                     break;
                 case "key": Hold(Key(rest), 1); break;
-                case "hold": Hold(Key(args[0]), (int)F(1)); break;
+                case "hold":
+                    var keys = args[0].Split('+');
+                    foreach (var k in keys.Skip(1)) _held[Key(k)] = (int)F(1);
+                    Hold(Key(keys[0]), (int)F(1));
+                    break;
                 case "mouse": _pointer = new Vector2(F(0), F(1)); Frame(); break;
                 case "click": _pointer = new Vector2(F(0), F(1)); Hold(Mouse.current.leftButton, 1); break;
                 case "rclick": _pointer = new Vector2(F(0), F(1)); Hold(Mouse.current.rightButton, 1); break;
@@ -69,7 +73,7 @@ namespace TheGreatGame.Player
                 case "choose": Choose(rest); break;
                 case "hover": Send(Find(rest), new PointerEnterEvent()); Frame(); break;
                 case "screen": _out.Write(Screen()); break;
-                default: _out.WriteLine($"? {words[0]}: frames N [step], key K, hold K N, mouse X Y, click X Y, rclick X Y, drag left|right|middle DX DY, scroll DY, press TEXT [@ NEAR], choose TEXT, hover TEXT, screen"); break;
+                default: _out.WriteLine($"? {words[0]}: frames N [step], key K, hold K[+K…] N, mouse X Y, click X Y, rclick X Y, drag left|right|middle DX DY, scroll DY, press TEXT [@ NEAR], choose TEXT, hover TEXT, screen"); break;
             }
             _out.Flush();
         }

@@ -197,12 +197,13 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component { }
 
-    /// <summary>Moves its body and stands it on the scene's mesh colliders (no walls, no slopes limit).</summary>
+    /// <summary>Moves its body and stands it on the scene's mesh colliders; ground steeper than the slope limit stops it (no other walls).</summary>
     public sealed class CharacterController : Collider
     {
         public float height = 2f;
         public float radius = 0.5f;
         public float stepOffset = 0.3f;
+        public float slopeLimit = 45f;
         public Vector3 center = Vector3.zero;
         public bool isGrounded { get; private set; }
 
@@ -210,15 +211,28 @@ namespace UnityEngine
         {
             var p = transform.position + motion;
             float foot = p.y + center.y - height * 0.5f;
-            float? ground = null;
-            foreach (var mc in Object.FindObjectsByType<MeshCollider>(FindObjectsSortMode.None))
+            float reach = foot + stepOffset + Mathf.Max(0f, -motion.y);
+            float? ground = Ground(p, reach + new Vector2(motion.x, motion.z).magnitude * Mathf.Tan(slopeLimit * Mathf.Deg2Rad));
+            // Ground too steep to climb is a wall, never passed through: he keeps his place and moves only up or down.
+            if (ground == null && Ground(p, float.MaxValue) != null)
             {
-                var g = mc.GroundAt(p.x, p.z, foot + stepOffset + Mathf.Max(0f, -motion.y));
-                if (g != null && (ground == null || g > ground)) ground = g;
+                p.x = transform.position.x; p.z = transform.position.z;
+                ground = Ground(p, reach);
             }
             isGrounded = ground != null && foot <= ground.Value + 0.01f;
             if (isGrounded) p.y += ground.Value - foot;
             transform.position = p;
+        }
+
+        static float? Ground(Vector3 p, float below)
+        {
+            float? ground = null;
+            foreach (var mc in Object.FindObjectsByType<MeshCollider>(FindObjectsSortMode.None))
+            {
+                var g = mc.GroundAt(p.x, p.z, below);
+                if (g != null && (ground == null || g > ground)) ground = g;
+            }
+            return ground;
         }
     }
 
