@@ -205,6 +205,7 @@ namespace TheGreatGame.Client.UI
                 _lordHints.Add(row);
             }
             _root.Add(_lordHints);
+            RefreshViewButton();
 
             _debug = GetComponent<DebugOverlay>();
             if (_debug == null) _debug = gameObject.AddComponent<DebugOverlay>();
@@ -497,7 +498,6 @@ namespace TheGreatGame.Client.UI
             menuButton.Add(UiKit.Icon("menu"));
             bar.Add(Tips.Attach(menuButton, "Меню: отладка, выход из игры (Esc)."));
 
-            RefreshViewButton();
             return bar;
         }
 
