@@ -63,7 +63,7 @@ namespace TheGreatGame.Client.UI
         private bool _dirty = true;
         private float _lastRefresh;
         private int _chronicleCount = -1;
-        private int _eventsSeen;
+        private GameEvent _chronicleLast, _eventSeen;   // the newest event shown, and seen: the count stops at World.ChronicleLength
         private readonly List<(VisualElement, float)> _activeToasts = new();
 
         private CameraRig _rig;
@@ -319,7 +319,7 @@ namespace TheGreatGame.Client.UI
                 _townPicker.SetValueWithoutNotify(Game.Player.Name);
             }
             _chronicleCount = -1;
-            _eventsSeen = Game.World.Events.Count;
+            _eventSeen = Game.World.Events.LastOrDefault();
             PlaceLord();
             Select(_current);
         }
@@ -621,8 +621,9 @@ namespace TheGreatGame.Client.UI
         private void RefreshChronicle()
         {
             var events = Game.World.Events;
-            if (events.Count == _chronicleCount) return;
+            if (events.Count == _chronicleCount && events.LastOrDefault() == _chronicleLast) return;
             _chronicleCount = events.Count;
+            _chronicleLast = events.LastOrDefault();
             _chronicle.Clear();
             for (int i = events.Count - 1, shown = 0; i >= 0 && shown < ChronicleShown; i--, shown++)
             {
@@ -658,15 +659,14 @@ namespace TheGreatGame.Client.UI
         private void RaiseAlerts()
         {
             var events = Game.World.Events;
-            if (_eventsSeen > events.Count) _eventsSeen = 0;     // a new game started
-            for (int i = _eventsSeen; i < events.Count; i++)
+            for (int i = events.LastIndexOf(_eventSeen) + 1; i < events.Count; i++)     // from 0 in a new game
             {
                 var e = events[i];
                 if (e.Settlement != Game.Player || e.Kind == EventKind.Building || e.Kind == EventKind.Economy) continue;
                 Toast(e);
                 if (e.Kind == EventKind.War && _pauseOnRaid.value) SetSpeed(0);
             }
-            _eventsSeen = events.Count;
+            _eventSeen = events.LastOrDefault();
         }
 
         private void Toast(GameEvent e)
