@@ -166,17 +166,24 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh;
+        Mesh _mesh;
+        Matrix4x4 _matrix;
+        Vector3[] _world;
+        int[] _tris;
 
         /// <summary>The highest surface under (x, z) no higher than <paramref name="below"/>, if any.</summary>
         internal float? GroundAt(float x, float z, float below)
         {
             if (!enabled || sharedMesh == null || !gameObject.activeInHierarchy) return null;
             var m = transform.localToWorldMatrix;
-            var v = sharedMesh.vertices;
-            var tris = sharedMesh.triangles;
+            if (_mesh != sharedMesh || !_matrix.Equals(m))
+            {
+                (_mesh, _matrix, _tris) = (sharedMesh, m, sharedMesh.triangles);
+                _world = sharedMesh.vertices;
+                for (int i = 0; i < _world.Length; i++) _world[i] = m.MultiplyPoint3x4(_world[i]);
+            }
+            var (w, tris) = (_world, _tris);
             float? best = null;
-            var w = new Vector3[v.Length];
-            for (int i = 0; i < v.Length; i++) w[i] = m.MultiplyPoint3x4(v[i]);
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {
                 Vector3 a = w[tris[i]], b = w[tris[i + 1]], c = w[tris[i + 2]];
