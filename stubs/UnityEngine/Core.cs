@@ -103,13 +103,6 @@ namespace UnityEngine
             all.Add(this);
         }
 
-        public void SetActive(bool value)
-        {
-            if (activeSelf == value) return;
-            activeSelf = value;
-            foreach (var b in GetComponentsInChildren<Behaviour>(true)) if (b.enabled) b.Message(value ? "OnEnable" : "OnDisable");
-        }
-
         void Attach(Component c) { c.gameObject = this; components.Add(c); }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -211,7 +204,6 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.activeInHierarchy) Message(value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
 
         static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -262,8 +254,6 @@ namespace UnityEngine
             PlayerLoop.Advance(this, c);
             return c;
         }
-
-        public void StopAllCoroutines() => routines.Clear();
     }
 
     public class CustomYieldInstruction { }

@@ -110,7 +110,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => _vertices.ToArray(); set => _vertices = value.ToArray(); }
         public int[] triangles { get => _subMeshes.SelectMany(t => t).ToArray(); set => SetTriangles(value, 0); }
         public int subMeshCount => _subMeshes.Count;
-        public int vertexCount => _vertices.Length;
 
         public void SetVertices(List<Vector3> v) => _vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();

@@ -96,7 +96,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => Down;
         public bool wasPressedThisFrame => Down && !Before;
-        public bool wasReleasedThisFrame => !Down && Before;
         public override float ReadValue() => Down ? 1f : 0f;
 
         // Host: call once per frame with whether the button is held in this frame.

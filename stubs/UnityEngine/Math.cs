@@ -409,7 +409,6 @@ namespace UnityEngine
         public float height { get; set; }
         public float xMin => x;
         public float yMin => y;
-        public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
     }

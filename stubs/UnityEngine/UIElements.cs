@@ -18,10 +18,6 @@ namespace UnityEngine.UIElements
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
         public bool bubbles { get; protected set; }
-        public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
         public void Dispose() { }
     }
 
@@ -39,7 +35,6 @@ namespace UnityEngine.UIElements
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
     {
         protected PointerEventBase() { bubbles = true; }
-        public int pointerId { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; } = 1;
     }
@@ -80,7 +75,6 @@ namespace UnityEngine.UIElements
             {
                 if (c.type != e.GetType()) continue;
                 c.call(e);
-                if (e.isImmediatePropagationStopped) return;
             }
         }
 
@@ -143,7 +137,6 @@ namespace UnityEngine.UIElements
         public object userData { get; set; }
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
-        public bool visible { get; set; } = true;
         public IStyle style { get; } = new InlineStyle();
         public VisualElementStyleSheetSet styleSheets { get; } = new VisualElementStyleSheetSet();
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
@@ -194,19 +187,10 @@ namespace UnityEngine.UIElements
             _parent.Kids.Add(this);
         }
 
-        public void SendToBack()
-        {
-            if (_parent == null) return;
-            _parent.Kids.Remove(this);
-            _parent.Kids.Insert(0, this);
-        }
-
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className); }
         public void RemoveFromClassList(string className) => _classes.Remove(className);
-        public void ClearClassList() => _classes.Clear();
         public bool ClassListContains(string cls) => _classes.Contains(cls);
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public IEnumerable<string> GetClasses() => _classes.ToArray();
 
         // Dispatch as Unity does for a panel: nothing if detached; the target, then its ancestors if the
@@ -222,7 +206,6 @@ namespace UnityEngine.UIElements
                 e.currentTarget = el;
                 el.BeforeCallbacks(e);
                 el.InvokeCallbacks(e);
-                if (e.isPropagationStopped) break;
             }
         }
 
@@ -282,7 +265,6 @@ namespace UnityEngine.UIElements
         public List<T> ToList() => new List<T>(Matches());
         public T First() { foreach (var t in Matches()) return t; return null; }
         public T Last() { T last = null; foreach (var t in Matches()) last = t; return last; }
-        public void ForEach(Action<T> action) { foreach (var t in ToList()) action(t); }
     }
 
     // ---- Controls ----
@@ -433,8 +415,6 @@ namespace UnityEngine.UIElements
 
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public Vector2 scrollOffset { get; set; }
         public VisualElement contentViewport { get; }
         public override VisualElement contentContainer => _content;
     }
@@ -630,7 +610,6 @@ namespace UnityEngine.UIElements
             set { _panelSettings = value; if (_root != null) Attach(); }
         }
 
-        public float sortingOrder { get; set; }
 
         // Created on first use; every document with the same PanelSettings shares one panel.
         public VisualElement rootVisualElement
@@ -660,24 +639,10 @@ namespace UnityEngine.UIElements
 
     public enum LineCap { Butt, Round }
     public enum LineJoin { Miter, Bevel, Round }
-    public enum ArcDirection { Clockwise, CounterClockwise }
-    public enum AngleUnit { Degree, Gradian, Radian, Turn }
-
     public struct Angle
     {
-        public Angle(float value, AngleUnit unit = AngleUnit.Degree) { this.value = value; this.unit = unit; }
-        public float value { get; set; }
-        public AngleUnit unit { get; set; }
-        public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
-        public float ToDegrees() => unit switch
-        {
-            AngleUnit.Radian => value * 180f / (float)Math.PI,
-            AngleUnit.Gradian => value * 0.9f,
-            AngleUnit.Turn => value * 360f,
-            _ => value,
-        };
-        public float ToRadians() => ToDegrees() * (float)Math.PI / 180f;
+        public float value;
+        public static Angle Degrees(float value) => new Angle { value = value };
     }
 
     public class Painter2D
@@ -686,14 +651,11 @@ namespace UnityEngine.UIElements
         public LineCap lineCap { get; set; }
         public LineJoin lineJoin { get; set; }
         public Color strokeColor { get; set; } = new Color(0f, 0f, 0f, 1f);
-        public Color fillColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public void BeginPath() { }
-        public void ClosePath() { }
         public void MoveTo(Vector2 pos) { }
         public void LineTo(Vector2 pos) { }
-        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
+        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle) { }
         public void Stroke() { }
-        public void Fill() { }
     }
 
     public class MeshGenerationContext
