@@ -142,7 +142,8 @@ namespace TheGreatGame.Player
         {
             var parts = what.Split(" @ ", 2);
             IEnumerable<VisualElement> Matches(VisualElement root, string text) =>
-                Displayed(root).Where(e => text.StartsWith('.') ? e.ClassListContains(text.Substring(1)) : TextOf(e) == text);
+                Displayed(root).Where(e => text.StartsWith('.') ? e.ClassListContains(text.Substring(1)) : TextOf(e) == text)
+                    .OrderBy(e => InButton(e) ? 0 : 1);     // a control before a caption that reads the same
             if (parts.Length == 1)
                 return Roots().SelectMany(r => Matches(r, what)).FirstOrDefault() ?? throw new ArgumentException("nothing shows " + what);
             var near = Find(parts[1]);
@@ -150,6 +151,8 @@ namespace TheGreatGame.Player
                 if (Matches(scope, parts[0]).FirstOrDefault() is { } found) return found;
             throw new ArgumentException($"nothing shows {parts[0]} near {parts[1]}");
         }
+
+        static bool InButton(VisualElement e) => e != null && (e is Button || InButton(e.hierarchy.parent));
 
         static void Send(VisualElement e, EventBase evt) => e.SendEvent(evt);
 
