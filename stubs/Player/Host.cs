@@ -38,6 +38,7 @@ namespace TheGreatGame.Player
             PlayerLoop.Initialize(game, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
             PlayerLoop.Initialize(game, RuntimeInitializeLoadType.AfterSceneLoad);
+            Frame();     // the first frame follows the scene load at once: Start builds the game's panels
         }
 
         /// <summary>One typed line.</summary>

@@ -12,7 +12,14 @@ namespace TheGreatGame.Player
             var host = new Host(Console.Out);
             host.Boot();
             string line;
-            while (!Application.quitting && (line = Console.ReadLine()) != null) host.Run(line);
+            while (!Application.quitting && (line = Console.ReadLine()) != null)
+            {
+                try { host.Run(line); }
+                catch (Exception e) when (e is ArgumentException or FormatException or IndexOutOfRangeException)
+                {
+                    Console.WriteLine("? " + e.Message);     // a slip of the hands, not the game's: the session goes on
+                }
+            }
             // With -autoshot the game needs no hands: frames run on until it quits, as the real player's would.
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-autoshot") >= 0)
                 for (int i = 0; i < 1_000_000 && !Application.quitting; i++) host.Frame();
