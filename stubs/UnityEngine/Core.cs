@@ -62,7 +62,6 @@ namespace UnityEngine
             foreach (var go in GameObject.all.ToArray())
             {
                 if (go is T g) found.Add(g);
-                if (!go.activeInHierarchy) continue;
                 foreach (var c in go.components) if (c is T t && !c.destroyed) found.Add(t);
             }
             return found.ToArray();
@@ -90,8 +89,8 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public readonly Transform transform;
         public string tag = "Untagged";
-        public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        /// <summary>Nothing in the game deactivates an object.</summary>
+        public bool activeSelf => true;
         public GameObject gameObject => this;
 
         public GameObject() : this("GameObject") { }
@@ -120,7 +119,7 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public T GetComponentInChildren<T>() => transform.FindInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -149,7 +148,7 @@ namespace UnityEngine
 
         internal GameObject Clone(Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(name) { tag = tag, activeSelf = activeSelf };
+            var copy = new GameObject(name) { tag = tag };
             map[this] = copy; map[transform] = copy.transform;
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
@@ -201,7 +200,7 @@ namespace UnityEngine
             {
                 if (_enabled == value) return;
                 _enabled = value;
-                if (gameObject != null && gameObject.activeInHierarchy) Message(value ? "OnEnable" : "OnDisable");
+                if (gameObject != null) Message(value ? "OnEnable" : "OnDisable");
             }
         }
 
@@ -225,12 +224,12 @@ namespace UnityEngine
         internal override void Awaken()
         {
             Message("Awake");
-            if (enabled && gameObject.activeInHierarchy) Message("OnEnable");
+            if (enabled) Message("OnEnable");
         }
 
         internal override void Remove()
         {
-            if (enabled && gameObject.activeInHierarchy) Message("OnDisable");
+            if (enabled) Message("OnDisable");
             Message("OnDestroy");
             base.Remove();
         }
@@ -299,7 +298,7 @@ namespace UnityEngine
             return list;
         }
 
-        static bool Running(Behaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
+        static bool Running(Behaviour b) => !b.destroyed && b.enabled;
 
         internal static void Advance(MonoBehaviour owner, Coroutine c)
         {

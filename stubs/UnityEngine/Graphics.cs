@@ -32,13 +32,7 @@ namespace UnityEngine
         public static Shader Find(string name)
         {
             if (Pipeline.Contains(name)) return new Shader { name = name };
-            foreach (var file in Resources.Files("*.shader"))
-            {
-                var text = File.ReadAllText(file);
-                var m = Regex.Match(text, "Shader\\s+\"([^\"]+)\"");
-                if (m.Success && m.Groups[1].Value == name) return new Shader { name = name, source = text };
-            }
-            return null;
+            return Resources.Files("*.shader").Select(FromFile).FirstOrDefault(s => s.name == name);
         }
 
         internal static Shader FromFile(string file)

@@ -69,20 +69,19 @@ namespace UnityEngine
             }
         }
 
-        internal T FindInChildren<T>() => FindAllInChildren<T>(false).FirstOrDefault();
+        internal T FindInChildren<T>() => FindAllInChildren<T>().FirstOrDefault();
 
-        internal T[] FindAllInChildren<T>(bool includeInactive)
+        internal T[] FindAllInChildren<T>()
         {
             var found = new List<T>();
-            Collect(found, includeInactive);
+            Collect(found);
             return found.ToArray();
         }
 
-        void Collect<T>(List<T> found, bool includeInactive)
+        void Collect<T>(List<T> found)
         {
-            if (!includeInactive && !gameObject.activeSelf) return;
             foreach (var c in gameObject.components) if (c is T t && !c.destroyed) found.Add(t);
-            foreach (var child in children) child.Collect(found, includeInactive);
+            foreach (var child in children) child.Collect(found);
         }
     }
 
@@ -173,7 +172,7 @@ namespace UnityEngine
         /// <summary>The highest surface under (x, z) no higher than <paramref name="below"/>, if any.</summary>
         internal float? GroundAt(float x, float z, float below)
         {
-            if (!enabled || sharedMesh == null || !gameObject.activeInHierarchy) return null;
+            if (!enabled || sharedMesh == null) return null;
             var m = transform.localToWorldMatrix;
             if (_mesh != sharedMesh || !_matrix.Equals(m))
             {
