@@ -59,15 +59,21 @@ public class ViewTests
         play.Do("drag middle 100 100");
         Assert.True(Vector3.Distance(at, cam.position) > 50f);
 
-        string screen = play.Do("key tab");
+        string screen = play.Do("press Законы", "key tab");
         Assert.Equal(ViewMode.Lord, Rig.Mode);
         Assert.Contains("[К карте] {selected}", screen);
         Assert.Contains("W A S D · идти", screen);
+        Assert.DoesNotContain("[Законы] {selected}", screen);             // Tab, like «Лорд», closes the window
         screen = play.Do("press К карте");
         Assert.Equal(ViewMode.Strategy, Rig.Mode);
         Assert.DoesNotContain("W A S D · идти", screen);
         play.Do("press Лорд");
         Assert.Equal(ViewMode.Lord, Rig.Mode);
+        screen = play.Do("key tab", "key b", "key tab");
+        Assert.Equal(ViewMode.Lord, Rig.Mode);
+        Assert.DoesNotContain("[Стройка] {selected}", screen);
+        play.Do("key tab");
+        Assert.Equal(ViewMode.Strategy, Rig.Mode);
     }
 
     [Fact]

@@ -249,7 +249,8 @@ namespace TheGreatGame.Client.UI
             _rig = camera.GetComponent<CameraRig>();
             if (_rig == null) _rig = camera.gameObject.AddComponent<CameraRig>();
             _rig.PointerOverUi = IsPointerOverUi;
-            _rig.ModeChanged += _ => RefreshViewButton();
+            // The tool cards are a map interface - close any open one when the Lord steps away from the map.
+            _rig.ModeChanged += mode => { if (mode == ViewMode.Lord) Select(-1); RefreshViewButton(); };
         }
 
         private void PlaceLord()
@@ -527,8 +528,6 @@ namespace TheGreatGame.Client.UI
         {
             if (_rig == null) return;
             _rig.SetMode(_rig.Mode != ViewMode.Strategy ? ViewMode.Strategy : ViewMode.Lord);
-            // The tool cards are a map interface - close any open one when the Lord steps away from the map.
-            if (_rig.Mode == ViewMode.Lord) Select(-1);
         }
 
         private void RefreshViewButton()
