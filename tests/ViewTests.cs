@@ -102,7 +102,7 @@ public class ViewTests
     }
 
     [Fact]
-    public void TheLordBuildsASiteAndCutsWoodWithE()
+    public void TheLordBuildsASiteCutsWoodAndFishesWithE()
     {
         var play = new Play();
         var game = Play.Game;
@@ -125,6 +125,19 @@ public class ViewTests
         float wood = game.Player.Stock[Resource.Wood];
         Assert.Contains("Рубите лес: +", play.Do("key e", "frames 10"));
         Assert.True(game.Player.Stock[Resource.Wood] > wood);
+
+        // In the fishing town E where nothing is at hand does nothing; its lake lies south-west (232°) of the centre.
+        play.Do("press ❚❚", "frames 1 0.0166667", "key tab", "choose Лесной Брод", "frames 2", "key tab");
+        screen = play.Do("key e", "frames 20");
+        Assert.False(Rig.Lord.Working);
+        Assert.DoesNotContain("E —", screen);
+        play.Do("drag right 808 0", "hold leftShift+w 1680");
+        Assert.Contains("E — ловить рыбу", play.Do("frames 20"));
+        float fish = game.Player.Stock[Resource.Fish];
+        Assert.Contains("Ловите рыбу: +", play.Do("key e", "press ▶▶▶▶", "frames 30 0.5"));
+        Assert.Contains("Вы наловили рыбы: ", play.Do("hold w 2"));
+        Assert.True(game.Player.Stock[Resource.Fish] > fish);
+        Assert.StartsWith("Лорд сам наловил рыбы", game.World.Events[^1].Text);
     }
 
     [Fact]
@@ -140,6 +153,8 @@ public class ViewTests
         Assert.True(ground.GetComponent<MeshFilter>().sharedMesh.vertices.Length > 1000);
         Assert.NotNull(ground.GetComponent<MeshCollider>());
         Assert.Contains(parts, p => p.name == "Water");
+        var river = world.Land.River;                                                      // from the spring to the lake
+        Assert.True(river.Count > 1 && world.Land.Height(river[^1].x, river[^1].y) < Land3D.WaterLevel);
 
         Assert.Equal(3, Instances(Art.Cylinder, Art.Rgb(150, 146, 136)));                 // the keeps
         Assert.Equal(game.World.Settlements.Sum(s => s.CampResidents), Instances(Art.Cone, Art.Rgb(200, 186, 150)));

@@ -49,7 +49,7 @@ namespace TheGreatGame.Client.View
             foreach (var s in world.Settlements)
             {
                 var c = Center(s);
-                _towns.Add((c, s.Land.Has(Sim.Economy.Resource.Fish), false));
+                _towns.Add((c, s.Land.Has(Sim.Economy.Resource.Fish), s.Land.Has(Sim.Economy.Resource.Fish)));
                 lo = Vector3.Min(lo, c);
                 hi = Vector3.Max(hi, c);
             }
