@@ -43,11 +43,10 @@ public class StartTests
         var player = Process.Start(new ProcessStartInfo("dotnet",
             $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" -autoshot \"{shot}\" -days 3")
             { RedirectStandardInput = true, RedirectStandardError = true });
-        player!.StandardInput.Close();
-        string log = player.StandardError.ReadToEnd();
+        var log = player!.StandardError.ReadToEndAsync();                // standard input is left open: autoshot reads none
 
         Assert.True(player.WaitForExit(120_000));
-        Assert.Contains("[Perf] player", log);
+        Assert.Contains("[Perf] player", log.Result);
         Assert.Contains("Весна, день 4, год 1", File.ReadAllText(shot));
         File.Delete(shot);
     }

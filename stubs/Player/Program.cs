@@ -9,10 +9,12 @@ namespace TheGreatGame.Player
     {
         public static int Main()
         {
+            // With -autoshot the game needs no hands: no input is read, and frames run on until it quits, as the real player's would.
+            bool autoshot = Array.IndexOf(Environment.GetCommandLineArgs(), "-autoshot") >= 0;
             var host = new Host(Console.Out);
             host.Boot();
             string line;
-            while (!Application.quitting && (line = Console.ReadLine()) != null)
+            while (!autoshot && !Application.quitting && (line = Console.ReadLine()) != null)
             {
                 try { host.Run(line); }
                 catch (Exception e) when (e is ArgumentException or FormatException or IndexOutOfRangeException)
@@ -20,8 +22,7 @@ namespace TheGreatGame.Player
                     Console.WriteLine("? " + e.Message);     // a slip of the hands, not the game's: the session goes on
                 }
             }
-            // With -autoshot the game needs no hands: frames run on until it quits, as the real player's would.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-autoshot") >= 0)
+            if (autoshot)
                 for (int i = 0; i < 1_000_000 && !Application.quitting; i++) host.Frame();
             return 0;
         }
