@@ -177,6 +177,13 @@ public class PanelTests
         Assert.Same(s, battle.Attacker);
         Assert.Contains(world.Events, e => e.Kind == EventKind.War && e.Text.StartsWith("Тихая Долина напал на Лесной Брод"));
         Assert.Contains("войско отдыхает ещё 30 дн. {bad}", screen);
+
+        // Лесной Брод strikes back under its grudge; then the player's answer is a return blow.
+        harbour.Policy.LevyRate = 0.5f;
+        Days(1);
+        Assert.NotNull(Warfare.Raid(world, harbour, s));
+        Days(30);
+        Assert.Contains("да — ответный удар", play.Do("press Обзор", "press Войско"));
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public class SimTests
     }
 
     [Fact]
-    public void SurveyRefusesABlockOverTheHighway()
+    public void SurveyRefusesABlockOverTheHighwayAndASearchTheTreasuryCannotPayStaysOpen()
     {
         var world = new World(1);
         Settlement s = world.CreateSettlement("А", new Land(), 1000f, 4);
@@ -49,5 +49,10 @@ public class SimTests
 
         Assert.False(survey.Ok);
         Assert.Equal("Квартал перекрывает большую дорогу.", survey.Problem);
+
+        Settlement poor = world.CreateSettlement("В", new Land(), 1000f, 4);     // no roads: every spot needs a lane
+        poor.Treasury = new Block(0, BlockKind.Homes, new Spot(0f, 0f), 0f, 4).Cost;
+        Assert.Null(Planner.LayOutSomewhere(world, poor, BlockKind.Homes, 4));
+        Assert.NotNull(Planner.LayOutSomewhere(world, poor, BlockKind.Homes, 4, free: true));
     }
 }

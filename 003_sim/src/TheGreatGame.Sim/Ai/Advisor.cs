@@ -33,7 +33,7 @@ namespace TheGreatGame.Sim.Ai
                 if ((w.Def == Catalog.Farm || w.Def == Catalog.Fishery || w.Def == Catalog.HuntingLodge) && w.Vacancies > 0) vacancyExists = true;
 
             // Open places at existing food workplaces mean the shortfall can be filled without building.
-            if (fed < 0.9f || s.DailyFoodOutput < s.DailyFoodDemand * 0.8f && !vacancyExists)
+            if ((fed < 0.9f || s.DailyFoodOutput < s.DailyFoodDemand * 0.8f) && !vacancyExists)
             {
                 if (!builtFood)
                 {

@@ -130,6 +130,7 @@ public static class Planner
 
         // The beam travels outwards two metres at a time, until the block would leave the town.
         const float MaxRange = 270f;
+        bool found = false;
         for (float distance = start + preview.HalfLength; distance + preview.HalfLength <= MaxRange; distance += 2f)
         {
             foreach (float direction in directions)
@@ -141,10 +142,12 @@ public static class Planner
                     continue;
                 if (LayOut(world, s, kind, at, direction, length, free) is Block made)
                     return made;
+                found = true;                   // a clear spot, but the treasury falls short
             }
         }
 
-        s.Plan.Full[position] = (world.Day, s.Plan.Version);
+        if (!found)
+            s.Plan.Full[position] = (world.Day, s.Plan.Version);
         return null;
     }
 

@@ -107,8 +107,7 @@ namespace TheGreatGame.Sim.Systems
         {
             foreach (var war in world.Wars)
             {
-                if (war.Aggressor == attacker && war.Victim == defender ||
-                    war.Aggressor == defender && war.Victim == attacker)
+                if (war.Aggressor == attacker && war.Victim == defender)
                 {
                     war.LastBattleDay = world.Day;
                     return;

@@ -368,7 +368,7 @@ namespace TheGreatGame.Sim.Ai
             }
 
             // The workshop the town's own arms and tools are missing, unless one is already being built.
-            if (s.Sites.Count <= MaxSites && s.Treasury > 180f && !BuildingSupplyChain(s))
+            if (s.Sites.Count < MaxSites && s.Treasury > 180f && !BuildingSupplyChain(s))
             {
                 var missing = MissingLink(world, s);
                 if (missing != null && Planner.Prepare(world, s, missing) && EnsureMaterials(world, s, missing))
