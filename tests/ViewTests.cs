@@ -182,6 +182,10 @@ public class ViewTests
 
         // Done, it is a house; an epoch and a takeover rebuild the country.
         int roofs = Instances(Art.Roof, Art.Rgb(186, 160, 92));
+        var roof = Art.Roof;                                                           // its faces look outwards
+        Assert.All(Enumerable.Range(0, roof.vertices.Length), i => Assert.True(Vector3.Dot(roof.normals[i], roof.vertices[i] - Vector3.up * 0.3f) > 0f));
+        var composed = Model.Compose((Art.Cube, Art.Mat(Color.white), Matrix4x4.Translate(Vector3.up)));
+        Assert.Equal(composed.Bounds, composed.Walls);
         LordWork.Build(game.World, game.Player, site, site.Def.LaborDays);
         play.Do("press ❚❚");
         Assert.Equal(roofs + 1, Instances(Art.Roof, Art.Rgb(186, 160, 92)));

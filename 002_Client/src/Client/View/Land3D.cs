@@ -276,7 +276,7 @@ namespace TheGreatGame.Client.View
             {
                 mat.SetTexture("_GrassTex", art.Grass);
                 mat.SetTexture("_EarthTex", art.Earth != null ? art.Earth : art.Grass);
-                mat.SetTexture("_CliffTex", art.Cliff != null ? art.Cliff : art.Earth);
+                mat.SetTexture("_CliffTex", art.Cliff != null ? art.Cliff : art.Earth != null ? art.Earth : art.Grass);
                 mat.SetFloat("_Textured", 1f);
             }
             ground.AddComponent<MeshRenderer>().sharedMaterial = mat;

@@ -1348,6 +1348,7 @@ namespace TheGreatGame.Client.View
 
                         if (!crowds)
                         {
+                            if (night && !moving) continue;
                             _people.Add(Art.Capsule, guard ? SoldierRed : Clothes[p.Id % Clothes.Length],
                                         at + Vector3.up * height, Quaternion.identity,
                                         new Vector3(0.55f, height, 0.55f));

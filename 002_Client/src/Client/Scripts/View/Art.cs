@@ -309,14 +309,14 @@ namespace TheGreatGame.Client.View
             {
                 int b = vertices.Count;
                 vertices.AddRange(new[] { p, q, r, s });
-                triangles.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
+                triangles.AddRange(new[] { b, b + 2, b + 1, b, b + 3, b + 2 });
             }
 
             void Gable(Vector3 p, Vector3 q, Vector3 r)
             {
                 int b = vertices.Count;
                 vertices.AddRange(new[] { p, q, r });
-                triangles.AddRange(new[] { b, b + 1, b + 2 });
+                triangles.AddRange(new[] { b, b + 2, b + 1 });
             }
 
             Slope(frontLeft, ridgeFront, ridgeBack, backLeft);

@@ -42,6 +42,7 @@ namespace TheGreatGame.Client.View
                 m.Triangles += (int)mesh.GetIndexCount(0) / 3;
                 m.Grow(mesh.bounds, local, ref first);
             }
+            m.Walls = m.Bounds;
             return m;
         }
 

@@ -321,6 +321,8 @@ namespace TheGreatGame.Client.UI
                 _townPicker.SetValueWithoutNotify(Game.Player.Name);
             }
             _chronicleCount = -1;
+            _townLabels.Clear();
+            _labels.Clear();
             _eventSeen = Game.World.Events.LastOrDefault();
             PlaceLord();
             Select(_current);
