@@ -1,5 +1,5 @@
 #:project ../TheGreatGame.Client/TheGreatGame.Client.csproj
-// An example of 001_Assets' ObjectRig (job 35): it does the host's part that a Unity scene would, and no more.
+// An example of Assets' ObjectRig (job 35): it does the host's part that a Unity scene would, and no more.
 // It makes a parent (moved, turned, scaled), a child and a rig with its two fields set, runs one frame of the
 // engine stand-in's PlayerLoop (the engine calls Start), and prints where the child now stands.
 // Run: dotnet run examples/ObjectRig.cs

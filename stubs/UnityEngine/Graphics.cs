@@ -342,7 +342,7 @@ namespace UnityEngine
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "TheGreatGame.sln"))) dir = dir.Parent;
             _roots = dir == null ? new List<string>()
-                : new[] { "TheGreatGame.Client", "001_Assets" }.Select(p => Path.Combine(dir.FullName, p)).Where(Directory.Exists)
+                : new[] { "TheGreatGame.Client", "Assets" }.Select(p => Path.Combine(dir.FullName, p)).Where(Directory.Exists)
                     .SelectMany(p => Directory.GetDirectories(p, "Resources", SearchOption.AllDirectories)).ToList();
             return _roots;
         }

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 // This script allows you to parent an object to another object without moving the child.
-public partial class ObjectRig : MonoBehaviour
+public class ObjectRig : MonoBehaviour
 {
     public GameObject childObj;
     public GameObject parentObj;
