@@ -33,7 +33,7 @@ public static class Planner
             direction *= 1f / direction.Length;
 
             plan.Roads.Add(new Road(plan.NextId++, RoadKind.Highway,
-                new List<Spot> { direction * 22f, direction * 330f }, null));
+                new List<Spot> { direction * TownPlan.SeatRadius, direction * 330f }, null));
         }
 
         plan.Changed();
@@ -310,7 +310,7 @@ public static class Planner
     {
         foreach (Spot corner in block.Corners())
         {
-            if (corner.Length > 270f)
+            if (corner.Length > TownPlan.MaxRadius)
                 return false;
         }
         return true;
@@ -321,11 +321,11 @@ public static class Planner
     private static bool IsClear(TownPlan plan, Block block, out string problem)
     {
         problem = null;
-        if (CircleHitsBlock(new Spot(0f, 0f), 22f, block))
+        if (CircleHitsBlock(new Spot(0f, 0f), TownPlan.SeatRadius, block))
             problem = "Слишком близко к резиденции лорда.";
-        else if (RectHitsBlock(TownPlan.Market, new Spot(1f, 0f), 21f, 22f, block))
+        else if (RectHitsBlock(TownPlan.Market, new Spot(1f, 0f), TownPlan.MarketHalfLength, TownPlan.MarketHalfWidth, block))
             problem = "Квартал залезает на рыночную площадь.";
-        else if (CircleHitsBlock(TownPlan.Camp, 28f, block))
+        else if (CircleHitsBlock(TownPlan.Camp, TownPlan.CampRadius, block))
             problem = "Здесь стоит лагерь переселенцев.";
         if (problem != null)
             return false;
