@@ -111,9 +111,9 @@ public static class Planner
         if (!free && s.Treasury < preview.Cost)
             return null;
 
-        int position = (int)kind * 8 + Math.Min(length, 7);
-        if (s.Plan.Full.TryGetValue(position, out (int day, int version) said)
-            && said.version == s.Plan.Version && world.Day - said.day < 30)
+        int key = (int)kind * 8 + Math.Min(length, 7);
+        if (s.Plan.Full.TryGetValue(key, out (int day, int version) remembered)
+            && remembered.version == s.Plan.Version && world.Day - remembered.day < 30)
             return null;
 
         // The beams: along each main road, and sixteen fixed directions between them.
@@ -147,7 +147,7 @@ public static class Planner
         }
 
         if (!found)
-            s.Plan.Full[position] = (world.Day, s.Plan.Version);
+            s.Plan.Full[key] = (world.Day, s.Plan.Version);
         return null;
     }
 
