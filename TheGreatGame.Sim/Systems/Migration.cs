@@ -38,7 +38,7 @@ public static class Migration
         }
         else if (s.CampResidents < s.CampCapacity)
         {
-            comfort = MoveThreshold; // a place in the camp offers little comfort
+            comfort = Catalog.CampComfort; // a place in the camp offers little comfort
         }
         else
         {

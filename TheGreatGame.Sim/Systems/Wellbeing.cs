@@ -32,7 +32,7 @@ public static class Wellbeing
         float income     = IncomeScore(household.IncomeToday, livingCost);
         int workers      = household.AvailableWorkers;
         float employment = workers > 0 ? (float)household.Employed / workers : 1f;
-        float home       = household.Home != null ? household.Home.Def.Comfort : 0.15f;
+        float home       = household.Home != null ? household.Home.Def.Comfort : Catalog.CampComfort;
         return 0.3f * household.FedRatio + 0.2f * employment + 0.2f * home + 0.2f * income
              + 0.1f * household.Comfort - Taxes.Pain(settlement, household);
     }
@@ -43,7 +43,7 @@ public static class Wellbeing
         float livingCost = Math.Max(0.01f, household.FoodNeed * settlement.StaplePrice);
         int workers      = household.AvailableWorkers;
         float employment = workers > 0 ? (float)household.Employed / workers : 1f;
-        float home       = household.Home != null ? household.Home.Def.Comfort : 0.15f;
+        float home       = household.Home != null ? household.Home.Def.Comfort : Catalog.CampComfort;
         return new Shortfalls
         {
             Food    = 0.3f * (1f - household.FedRatio),
