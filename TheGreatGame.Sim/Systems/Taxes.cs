@@ -32,7 +32,7 @@ public static class Taxes
 
                 // A month's share of the yearly rate.
                 if (assessDay)
-                    Collect(settlement, h, WealthTax(settlement, h.Savings) * 30f / 360f,
+                    Collect(settlement, h, WealthTax(settlement, h.Savings) * AssessmentDays / 360f,
                         ref settlement.Counters.WealthTax);
             }
         }
