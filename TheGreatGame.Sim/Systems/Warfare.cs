@@ -206,7 +206,7 @@ namespace TheGreatGame.Sim.Systems
             if (traits.Temperament == Temperament.Reckless) { attack += 2f; defense -= 1f; }
             if (traits.Temperament == Temperament.Stubborn) defense += 1f;
 
-            if (!attacking) defense += 2f;
+            if (!attacking) defense += HomeGuard;
 
             attack  += person.Armed ? WeaponAttack : -1f;
             float hp = 4f + traits.Health;
