@@ -119,15 +119,15 @@ namespace TheGreatGame.Sim.Systems
         static BattleReport Fight(World world, Settlement attacker, Settlement defender,
                                   List<Person> attackers, List<Person> defenders)
         {
-            var ours = new List<Fighter>();
-            foreach (var who in attackers) ours.Add(Muster(who, true));
-            foreach (var who in defenders) ours.Add(Muster(who, false));
+            var fighters = new List<Fighter>();
+            foreach (var who in attackers) fighters.Add(Muster(who, true));
+            foreach (var who in defenders) fighters.Add(Muster(who, false));
 
             var rng   = world.Rng;
-            var order = new List<Fighter>(ours);
+            var order = new List<Fighter>(fighters);
             var foes  = new List<Fighter>();
 
-            for (int round = 0; round < MaxRounds && SideStands(ours, true) && SideStands(ours, false); round++)
+            for (int round = 0; round < MaxRounds && SideStands(fighters, true) && SideStands(fighters, false); round++)
             {
                 rng.Shuffle(order);
 
@@ -136,7 +136,7 @@ namespace TheGreatGame.Sim.Systems
                     if (!me.Active) continue;
 
                     foes.Clear();
-                    foreach (var other in ours)
+                    foreach (var other in fighters)
                         if (other.Active && other.Attacking != me.Attacking) foes.Add(other);
                     if (foes.Count == 0) break;
 
@@ -148,17 +148,17 @@ namespace TheGreatGame.Sim.Systems
                     }
                 }
 
-                Rout(ours, true);
-                Rout(ours, false);
+                Rout(fighters, true);
+                Rout(fighters, false);
             }
 
             var battle = new BattleReport { Day = world.Day, Attacker = attacker, Defender = defender,
                                             AttackerCount = attackers.Count, DefenderCount = defenders.Count,
-                                            AttackerWon = SideStands(ours, true) && !SideStands(ours, false) };
+                                            AttackerWon = SideStands(fighters, true) && !SideStands(fighters, false) };
 
             Settlement winner = battle.AttackerWon ? attacker : defender;
 
-            foreach (var who in ours)
+            foreach (var who in fighters)
             {
                 Settlement side = who.Attacking ? attacker : defender;
 
