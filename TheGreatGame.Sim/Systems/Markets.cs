@@ -307,7 +307,7 @@ public static class Markets
         // Replacing worn-out tools is part of the operating budget.
         if (r == Resource.Tools)
         {
-            float taken = System.Math.Max(1, w.Workers.Count) * 0.02f * 10f;
+            float taken = System.Math.Max(1, w.Workers.Count) * Production.ToolWear * 10f;
             return Math.Min(taken - w.Lease!.Stock[r], budget / price);
         }
         foreach (ResourceAmount input in w.Def.InputsPerWorker)
