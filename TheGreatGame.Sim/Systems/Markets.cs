@@ -206,8 +206,8 @@ public static class Markets
         float consigned = s.Market.Consignment[r];
         if (consigned > MinTrade)
         {
-            var roster = new Consignment(world.Merchants, s.Market.Consignment);
-            asks.Add((roster, consigned));
+            var consignment = new Consignment(world.Merchants, s.Market.Consignment);
+            asks.Add((consignment, consigned));
         }
     }
 
