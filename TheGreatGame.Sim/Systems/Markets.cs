@@ -107,7 +107,7 @@ public static class Markets
         }
         else if (supply > demand && price <= exportPrice)
         {
-            rawExport = Math.Min(supply - demand, System.Math.Max(0f, mc.Purse) / price);
+            rawExport = Math.Min(supply - demand, Math.Max(0f, mc.Purse) / price);
             buyFactor = (demand + rawExport) / supply;
             thin = supply - demand - rawExport > MinTrade;
         }
@@ -154,10 +154,10 @@ public static class Markets
         // demand.
         float effSupply = supply + rawImport;
         float effDemand = demand + rawExport;
-        float imbalance = (effDemand - effSupply) / System.Math.Max(0.01f, System.Math.Max(effSupply, effDemand));
+        float imbalance = (effDemand - effSupply) / Math.Max(0.01f, Math.Max(effSupply, effDemand));
         float target = price * (1f + PriceResponse * imbalance);
         float floor = thin ? mc.BasePrice(r) * FloorShare : exportPrice;
-        market.SetPrice(r, System.Math.Max(floor, System.Math.Min(importPrice, target)));
+        market.SetPrice(r, Math.Max(floor, Math.Min(importPrice, target)));
     }
 
     private static float OpenGranary(Settlement s, Resource r, float shortfall, List<(IMarketSeller, float)> asks)
@@ -264,7 +264,7 @@ public static class Markets
         }
         // The lord's market bids are cash, so they are capped by the treasury: a lord
         // with no money stops buying.
-        government = Math.Min(government, System.Math.Max(0f, s.Treasury) / price);
+        government = Math.Min(government, Math.Max(0f, s.Treasury) / price);
         if (government > MinTrade)
         {
             bids.Add((s, government));
@@ -303,18 +303,18 @@ public static class Markets
     /// left after paying wages.</summary>
     private static float MasterInputBid(Workplace w, Resource r, float price)
     {
-        float budget = System.Math.Max(0f, w.Lease!.Master.Savings - (w.Workers.Count * w.Wage));
+        float budget = Math.Max(0f, w.Lease!.Master.Savings - (w.Workers.Count * w.Wage));
         // Replacing worn-out tools is part of the operating budget.
         if (r == Resource.Tools)
         {
-            float taken = System.Math.Max(1, w.Workers.Count) * Production.ToolWear * 10f;
+            float taken = Math.Max(1, w.Workers.Count) * Production.ToolWear * 10f;
             return Math.Min(taken - w.Lease!.Stock[r], budget / price);
         }
         foreach (ResourceAmount input in w.Def.InputsPerWorker)
         {
             if (input.Resource == r)
             {
-                return Math.Min(input.Amount * System.Math.Max(1, w.Workers.Count) * 2f - w.Lease!.Stock[r], budget / price);
+                return Math.Min(input.Amount * Math.Max(1, w.Workers.Count) * 2f - w.Lease!.Stock[r], budget / price);
             }
         }
         return 0f;
