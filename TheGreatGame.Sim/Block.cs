@@ -4,7 +4,7 @@ using SysMath = System.Math;
 namespace TheGreatGame.Sim
 {
     /// <summary>
-    /// A strip of plots laid out along a street (Phase 4.18): two sides of plots face the street
+    /// A strip of plots laid out along a street: two sides of plots face the street
     /// between them, and the town builds into them.
     /// </summary>
     public sealed class Block

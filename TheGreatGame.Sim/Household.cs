@@ -4,7 +4,7 @@ using TheGreatGame.Sim.Economy;
 
 namespace TheGreatGame.Sim
 {
-    /// <summary>The household as a unit (Phase 2.4): dwelling, pooled savings, a palate, and income the whole may live on.</summary>
+    /// <summary>The household as a unit: dwelling, pooled savings, a palate, and income the whole may live on.</summary>
     public sealed class Household : IMarketBuyer
     {
         public const float FoodPerWorker = 1f;
@@ -27,7 +27,7 @@ namespace TheGreatGame.Sim
         public float EatenToday;
         public float LuxurySpentToday;
 
-        /// <summary>What came in from the family's own workshops this day — Phase 4.19.</summary>
+        /// <summary>What came in from the family's own workshops this day.</summary>
         public float BusinessIncome;
 
         /// <summary>0–1.</summary>

@@ -3,7 +3,7 @@ using TheGreatGame.Sim.Economy;
 namespace TheGreatGame.Sim
 {
     /// <summary>
-    /// A workplace held by a tenant household (Phase 3.8): the tenant trades on its own stock and
+    /// A workplace held by a tenant household: the tenant trades on its own stock and
     /// keeps its own books, and the lord is owed an obrok share of what it makes.
     /// </summary>
     public sealed class Lease : IMarketSeller, IMarketBuyer

@@ -1,6 +1,6 @@
 namespace TheGreatGame.Sim
 {
-    /// <summary>The substance a person is made of: determined once, at birth (Phase 2.8).</summary>
+    /// <summary>The substance a person is made of: determined once, at birth.</summary>
     public struct Traits
     {
         public byte Strength;

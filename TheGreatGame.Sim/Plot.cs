@@ -1,6 +1,6 @@
 namespace TheGreatGame.Sim
 {
-    /// <summary>One buildable site on a block's grid. Occupied exactly as long as it houses something (Phase 4.18).</summary>
+    /// <summary>One buildable site on a block's grid. Occupied exactly as long as it houses something.</summary>
     public sealed class Plot
     {
         public readonly Block Block;

@@ -2,7 +2,7 @@ using TheGreatGame.Sim.Economy;
 
 namespace TheGreatGame.Sim
 {
-    /// <summary>The ruler's settlement-level decisions for one settlement (Phase 0.8, SPEC §1.4).</summary>
+    /// <summary>The ruler's settlement-level decisions for one settlement.</summary>
     public sealed class Policy
     {
         /// <summary>Markup the ruler collects on luxury goods, over and above the market's own fee.</summary>

@@ -3,7 +3,7 @@ using TheGreatGame.Sim.Economy;
 
 namespace TheGreatGame.Sim
 {
-    /// <summary>A settlement's held men-at-arms, employed like an employer of soldiers. Phase 2.5.</summary>
+    /// <summary>A settlement's held men-at-arms, employed like an employer of soldiers.</summary>
     public sealed class Retinue : IEmployer
     {
         public readonly Stockpile Armory;

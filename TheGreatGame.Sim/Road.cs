@@ -45,13 +45,13 @@ namespace TheGreatGame.Sim
     }
 
     /// <summary>
-    /// The town's ground (Phase 4.18): its blocks and roads, and which building stands on which
+    /// The town's ground: its blocks and roads, and which building stands on which
     /// plot. <see cref="Version"/> is bumped whenever a site changes hands, so readers know to
     /// read the plan again.
     /// </summary>
     public sealed class TownPlan
     {
-        /// <summary>The seat's own middle — the manor and the village it keeps: Phase 4.15.</summary>
+        /// <summary>The seat's own middle — the manor and the village it keeps.</summary>
         public const float SeatRadius = 22f;
 
         public const float MarketHalfLength = 21f;
@@ -63,7 +63,7 @@ namespace TheGreatGame.Sim
         /// <summary>How far from the middle a town may reach.</summary>
         public const float MaxRadius = 270f;
 
-        /// <summary>Whether the land has been measured out (Phase 4.33): no building is laid until the steward has said where it goes.</summary>
+        /// <summary>Whether the land has been measured out: no building is laid until the steward has said where it goes.</summary>
         public bool Surveyed { get; internal set; }
 
         /// <summary>Bumped whenever any site changes hands, so a reader's map of who stands where is told to read again.</summary>

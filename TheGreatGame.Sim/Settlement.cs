@@ -5,7 +5,7 @@ using TheGreatGame.Sim.Systems;
 
 namespace TheGreatGame.Sim
 {
-    /// <summary>A village (Phase 1.8): land and people, with its books and its ruler&apos;s decisions.</summary>
+    /// <summary>A village: land and people, with its books and its ruler&apos;s decisions.</summary>
     public sealed class Settlement : IMarketSeller, IMarketBuyer
     {
         public readonly int Id;
@@ -16,7 +16,7 @@ namespace TheGreatGame.Sim
         public readonly Policy Policy = new Policy();
         public readonly Stockpile Stock = new Stockpile();
 
-        /// <summary>Liquid silver (Phase 2.1).</summary>
+        /// <summary>Liquid silver.</summary>
         public float Treasury;
 
         public readonly SettlementCounters Counters = new SettlementCounters();
@@ -28,7 +28,7 @@ namespace TheGreatGame.Sim
         public readonly List<ConstructionSite> Sites = new List<ConstructionSite>();
         public readonly TownPlan Plan = new TownPlan();
 
-        /// <summary>The levy (Phase 2.4): able men drawn for war.</summary>
+        /// <summary>The levy: able men drawn for war.</summary>
         public readonly List<Person> Levy = new List<Person>();
 
         public float X;
@@ -37,7 +37,7 @@ namespace TheGreatGame.Sim
         /// <summary>How many households the camp can hold beyond the houses.</summary>
         public int CampCapacity;
 
-        /// <summary>The lord who holds this seat (Phase 2.4).</summary>
+        /// <summary>The lord who holds this seat.</summary>
         public ILord Lord;
 
         public int Epoch = 1;
@@ -56,7 +56,7 @@ namespace TheGreatGame.Sim
             Market = new Marketplace(merchants);
         }
 
-        /// <summary>The staple as the Cost of Living reads it: the cheaper of the two bulk foods (0.8).</summary>
+        /// <summary>The staple as the Cost of Living reads it: the cheaper of the two bulk foods.</summary>
         public float StaplePrice =>
             System.Math.Min(Market.Price(Resource.Grain), Market.Price(Resource.Fish));
 
@@ -91,7 +91,7 @@ namespace TheGreatGame.Sim
         public int EmployedCount { get { int n = 0; foreach (Household h in Households) n += h.Employed; return n; } }
         public int UnemployedCount => WorkerCount - EmployedCount;
 
-        /// <summary>Every open position, whoever funds it (Phase 2.5): the labour market reads one list, and so does a journal line.</summary>
+        /// <summary>Every open position, whoever funds it: the labour market reads one list, and so does a journal line.</summary>
         public System.Collections.Generic.IEnumerable<IEmployer> Employers
         {
             get
@@ -115,10 +115,10 @@ namespace TheGreatGame.Sim
 
         public float DailyFoodDemand { get { float d = 0f; foreach (Household h in Households) d += h.FoodNeed; return d; } }
 
-        /// <summary>Grain, fish and bread as produced yesterday (Phase 4.18).</summary>
+        /// <summary>Grain, fish and bread as produced yesterday.</summary>
         public float DailyFoodOutput => DailyOutput(Resource.Grain) + DailyOutput(Resource.Fish) + DailyOutput(Resource.Bread);
 
-        /// <summary>One product's output yesterday across the workplaces: Phase 4.18.</summary>
+        /// <summary>One product's output yesterday across the workplaces.</summary>
         public float DailyOutput(Resource resource)
         {
             float sum = 0f;
@@ -135,7 +135,7 @@ namespace TheGreatGame.Sim
                 return sum / Households.Count; }
         }
 
-        /// <summary>Worker-weighted mean wage each employer pays; feeds the Cost of Living (Phase 0.3, SPEC Phase 2.3).</summary>
+        /// <summary>Worker-weighted mean wage each employer pays; feeds the Cost of Living.</summary>
         public float PrevailingWage
         {
             get
@@ -184,7 +184,7 @@ namespace TheGreatGame.Sim
             return n;
         }
 
-        /// <summary>How many extraction building slots are taken: a working one or a site have the same standing claim on an Output (<see cref="CanBuild"/>, Phase 3.5).</summary>
+        /// <summary>How many extraction building slots are taken: a working one or a site have the same standing claim on an Output (<see cref="CanBuild"/>).</summary>
         public int CountExtraction(Resource output)
         {
             int n = 0;

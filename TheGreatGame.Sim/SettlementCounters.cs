@@ -11,7 +11,7 @@ namespace TheGreatGame.Sim
         public float MarketSales;
         public float MarketPurchases;
         public float Upkeep;
-        /// <summary>The lord's take of tenanted yields, at its market price (Phase 3.8).</summary>
+        /// <summary>The lord's take of tenanted yields, at its market price.</summary>
         public float ObrokValue;
 
         /// <summary>Money taken in plot sales.</summary>

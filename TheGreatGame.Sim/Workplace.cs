@@ -4,7 +4,7 @@ using TheGreatGame.Sim.Economy;
 
 namespace TheGreatGame.Sim
 {
-    /// <summary>A placed production building (farm/mine/mill/workshop: Phase 1.7).</summary>
+    /// <summary>A placed production building (farm/mine/mill/workshop).</summary>
     public sealed class Workplace : IEmployer
     {
         public readonly int Id;
