@@ -45,7 +45,7 @@ namespace TheGreatGame.Sim
         public int Plots;
 
         /// <summary>What was bought this day, by resource.</summary>
-        public readonly float[] BoughtToday = new float[34];
+        public readonly float[] BoughtToday = new float[ResourceInfo.Count];
 
         /// <summary>The workshops the family runs itself.</summary>
         public readonly List<Workplace> Businesses = new List<Workplace>();

@@ -5,8 +5,8 @@ namespace TheGreatGame.Sim
     /// <summary>What a settlement's land can support, counted in slots per resource.</summary>
     public sealed class Land
     {
-        readonly float[] _richness = new float[34];
-        readonly int[] _slots = new int[34];
+        readonly float[] _richness = new float[ResourceInfo.Count];
+        readonly int[] _slots = new int[ResourceInfo.Count];
 
         public float Richness(Resource resource) => _richness[(int)resource];
         public int Slots(Resource resource) => _slots[(int)resource];

@@ -33,7 +33,7 @@ namespace TheGreatGame.Sim
         /// <summary>What a retainer is paid a day.</summary>
         public float SoldierWage = 7f;
 
-        readonly float[] _reserves = new float[34];
+        readonly float[] _reserves = new float[ResourceInfo.Count];
 
         public float Reserve(Resource resource) => _reserves[(int)resource];
         public void SetReserve(Resource resource, float amount) => _reserves[(int)resource] = amount;

@@ -40,7 +40,7 @@ namespace TheGreatGame.Sim
         /// <summary>The lord who holds this seat.</summary>
         public ILord Lord;
 
-        public int Epoch = 1;
+        public int Epoch = Epochs.Founding;
         public int LastPlotSale = int.MinValue / 2;
         internal int LastFamineNotice = int.MinValue / 2;
         public int LastRaided = int.MinValue / 2;
@@ -212,7 +212,7 @@ namespace TheGreatGame.Sim
             if (privately) return !def.LordOnly;
 
             // The lord may hold one of a lord-only craft and two of any other; an owned lease does not count.
-            return CountLordWorkshops(def) < (def.LordOnly ? 1 : 2);
+            return CountLordWorkshops(def) < (def.LordOnly ? 1 : WorkplaceDef.WorkshopLimit);
         }
 
         int CountLordWorkshops(WorkplaceDef def)

@@ -163,7 +163,7 @@ namespace TheGreatGame.Sim.Ai
             p.SetReserve(Resource.Mortar, 10f);
             p.SetReserve(Resource.Weapons, soldiers);
             p.SetReserve(Resource.Armor, p.RetinueSize);
-            p.SetReserve(Resource.Tools, LordWorkers(s) * 0.02f * ToolDays);
+            p.SetReserve(Resource.Tools, LordWorkers(s) * Production.ToolWear * ToolDays);
             p.SetReserve(Resource.Grain, s.DailyFoodDemand * GranaryDays);
         }
 
