@@ -13,7 +13,7 @@ namespace TheGreatGame.Sim.Ai
     public sealed class LordBot : ILord
     {
         private const float BaseWage = 6f;
-        private const float TreasuryReserve = 60f;
+        private const float WoodReserve = 60f;
         private const int MaxSites = 2;
 
         private const float MaterialReserve = 80f;
@@ -69,13 +69,13 @@ namespace TheGreatGame.Sim.Ai
         public static LordBot Generous() => new LordBot("щедрый",
             wageFactor: 1.25f, taxRate: 0.05f, marketFee: 0.03f,
             obrokShare: 0.15f, leaseWorkshops: false, plotPrice: 120f, landTax: 0.3f,
-            profitTax: new[] { (ToolDays, RaidAppetite) }, luxuryTax: 0.05f);
+            profitTax: new[] { (20f, 0.1f) }, luxuryTax: 0.05f);
 
         public static LordBot Balanced() => new LordBot("рачительный",
             wageFactor: 1.0f, taxRate: 0.12f, marketFee: 0.05f,
             obrokShare: 0.2f, leaseWorkshops: true, plotPrice: 200f, landTax: 0.6f,
-            profitTax: new[] { (5f, RaidAppetite), (ToolDays, 0.2f) }, wealthTax: 0.02f,
-            luxuryTax: RaidAppetite);
+            profitTax: new[] { (5f, 0.1f), (20f, 0.2f) }, wealthTax: 0.02f,
+            luxuryTax: 0.1f);
 
         public static LordBot Greedy() => new LordBot("жадный",
             wageFactor: 0.85f, taxRate: 0.25f, marketFee: 0.12f,
@@ -107,7 +107,7 @@ namespace TheGreatGame.Sim.Ai
             if (Manages.Army)
             {
                 p.SoldierWage = _raider ? Math.Max(p.DefaultWage, BaseWage) * 1.5f
-                                        : p.DefaultWage * RaidMargin;
+                                        : p.DefaultWage * 1.2f;
                 bool frightened = s.Safety < 1f;
                 p.RetinueSize = s.Population / (s.Treasury > RichTreasury || frightened || _raider
                     ? 20 : PeoplePerSoldier);
@@ -154,10 +154,10 @@ namespace TheGreatGame.Sim.Ai
         private void KeepStores(Settlement s, int soldiers)
         {
             var p = s.Policy;
-            p.SetReserve(Resource.Wood, TreasuryReserve);
+            p.SetReserve(Resource.Wood, WoodReserve);
             p.SetReserve(Resource.Clay, 30f);
             p.SetReserve(Resource.Stone, 30f);
-            p.SetReserve(Resource.Planks, ToolDays);
+            p.SetReserve(Resource.Planks, 20f);
             p.SetReserve(Resource.Bricks, 30f);
             p.SetReserve(Resource.Tiles, 10f);
             p.SetReserve(Resource.Mortar, 10f);
@@ -307,7 +307,7 @@ namespace TheGreatGame.Sim.Ai
             {
                 // Whatever the lord's workshops need beyond the reserve and nobody here makes is ordered.
                 float shortfall = Markets.LordWorkshopNeed(s, r) - Math.Max(0f, s.Stock[r] - s.Policy.Reserve(r));
-                if (shortfall > 0f && s.DailyOutput(r) <= 0f) s.Wants.Add(new Want(r, shortfall, s.Market.Price(r) * RaidMargin));
+                if (shortfall > 0f && s.DailyOutput(r) <= 0f) s.Wants.Add(new Want(r, shortfall, s.Market.Price(r) * 1.2f));
             }
         }
 
