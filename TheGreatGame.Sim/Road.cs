@@ -162,7 +162,7 @@ namespace TheGreatGame.Sim
 
         // One plot per building.
         readonly Dictionary<object, Plot> _plots = new Dictionary<object, Plot>();
-        internal readonly Dictionary<int, (int bought, int sold)> Full = new Dictionary<int, (int bought, int sold)>();
+        internal readonly Dictionary<int, (int day, int version)> Full = new Dictionary<int, (int day, int version)>();
 
         /// <summary>Where the market stands.</summary>
         public static readonly Spot Market = new Spot(32f, 0f);

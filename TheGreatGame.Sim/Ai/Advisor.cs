@@ -27,7 +27,7 @@ namespace TheGreatGame.Sim.Ai
                 fed = sum / s.Households.Count;
             }
 
-            bool builtFood = Building(s, Catalog.Farm) || Building(s, Catalog.Fishery) || Building(s, Catalog.HuntingLodge);
+            bool buildingFood = Building(s, Catalog.Farm) || Building(s, Catalog.Fishery) || Building(s, Catalog.HuntingLodge);
             bool vacancyExists = false;
             foreach (Workplace w in s.Workplaces)
                 if ((w.Def == Catalog.Farm || w.Def == Catalog.Fishery || w.Def == Catalog.HuntingLodge) && w.Vacancies > 0) vacancyExists = true;
@@ -35,7 +35,7 @@ namespace TheGreatGame.Sim.Ai
             // Open places at existing food workplaces mean the shortfall can be filled without building.
             if ((fed < 0.9f || s.DailyFoodOutput < s.DailyFoodDemand * 0.8f) && !vacancyExists)
             {
-                if (!builtFood)
+                if (!buildingFood)
                 {
                     WorkplaceDef pick = FoodBuilding(s);
                     string why = fed < 0.9f
@@ -183,8 +183,8 @@ namespace TheGreatGame.Sim.Ai
                 if (b.Kind == BlockKind.Homes) homes = true;
             if (s.Plan.Surveyed) list.Add(new Goal("Разметить жилой квартал", homes));
 
-            int homeless = s.Households.Count;
-            list.Add(new Goal("Поселить семьи в дома", homeless > 0 && s.CampResidents == 0, homeless - s.CampResidents, homeless));
+            int families = s.Households.Count;
+            list.Add(new Goal("Поселить семьи в дома", families > 0 && s.CampResidents == 0, families - s.CampResidents, families));
             list.Add(new Goal("Накормить людей", s.FoodSecurity >= 0.9f, (int)(s.FoodSecurity * 100f), 100));
             list.Add(new Goal("Дать работу всем, кто ищет", s.UnemployedCount == 0, s.EmployedCount, s.EmployedCount + s.UnemployedCount));
 

@@ -247,8 +247,8 @@ namespace TheGreatGame.Sim.Ai
         private void OfferLeases(Settlement s)
         {
             if (_obrokShare <= 0f) return;
-            bool needCrownIsh = s.Treasury < 300f;
-            bool kept = needCrownIsh;
+            bool treasuryLow = s.Treasury < 300f;
+            bool kept = treasuryLow;
             Workplace ripest = null;
             foreach (var w in s.Workplaces)
             {
@@ -257,7 +257,7 @@ namespace TheGreatGame.Sim.Ai
                 else if (w.OfferedForLease)
                 {
                     // An open offer is withdrawn once the treasury has recovered.
-                    if (!needCrownIsh) w.OfferedForLease = false;
+                    if (!treasuryLow) w.OfferedForLease = false;
                     kept = false;
                 }
                 else if (ripest == null || w.Workers.Count * w.Wage > ripest.Workers.Count * ripest.Wage) ripest = w;
