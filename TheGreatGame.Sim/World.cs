@@ -109,9 +109,8 @@ namespace TheGreatGame.Sim
         public Household CreateHousehold(int workers, int dependents, float savings)
         {
             var h = new Household(NextId()) { Savings = savings };
-            int i = 0;
             for (int n = 0; n < workers + dependents; n++)
-                h.Members.Add(new Person(NextId(), Names[Rng.NextInt(Names.Length)], h, i++ < workers, RollTraits()));
+                h.Members.Add(new Person(NextId(), Names[Rng.NextInt(Names.Length)], h, n < workers, RollTraits()));
             return h;
         }
 
