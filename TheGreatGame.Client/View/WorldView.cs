@@ -472,10 +472,10 @@ namespace TheGreatGame.Client.View
                         float size = 2f + (float)rng.NextDouble() * 5f;
                         if (rocks.Count > 0)
                         {
-                            var (keyStand, near) = rocks[rockCount % rocks.Count];
-                            var m = Fit(keyStand, new Vector3(x, h, z), rot, size * 2f, grow: true)
-                                * Matrix4x4.Translate(Vector3.down * keyStand.Bounds.size.y * 0.15f);
-                            _nature.Add(keyStand, near, m);
+                            var (rock, far) = rocks[rockCount % rocks.Count];
+                            var m = Fit(rock, new Vector3(x, h, z), rot, size * 2f, grow: true)
+                                * Matrix4x4.Translate(Vector3.down * rock.Bounds.size.y * 0.15f);
+                            _nature.Add(rock, far, m);
                         }
                         else _nature.Add(Art.Sphere, Art.Mat(stone[rockCount % stone.Length]),
                             new Vector3(x, h + size * 0.2f, z), rot, new Vector3(size * 1.3f, size * 0.8f, size));
@@ -490,10 +490,10 @@ namespace TheGreatGame.Client.View
                     // Open ground, sometimes under bush.
                     if (bushPacks.Count > 0 && bushCount < 3000 && rng.NextDouble() < 0.12)
                     {
-                        var (srcBush, near) = bushPacks[bushCount % bushPacks.Count];
+                        var (srcBush, far) = bushPacks[bushCount % bushPacks.Count];
                         float bs = Mathf.Clamp(1.6f / Mathf.Max(0.2f, srcBush.Bounds.size.y), 0.8f, 2.5f)
                                    * (0.8f + 0.5f * (float)rng.NextDouble());
-                        _nature.Add(srcBush, near, Matrix4x4.TRS(ground, rot, Vector3.one * bs));
+                        _nature.Add(srcBush, far, Matrix4x4.TRS(ground, rot, Vector3.one * bs));
                         bushCount++;
                     }
                     continue;
@@ -505,12 +505,12 @@ namespace TheGreatGame.Client.View
                 var packs = conifer ? pinePacks : treePacks;
                 if (packs.Count > 0)
                 {
-                    var (srcTree, near) = packs[trees % packs.Count];
+                    var (srcTree, far) = packs[trees % packs.Count];
                     // Scaled to the same heights the primitive trees have.
                     float target = Mathf.Lerp(conifer ? 11f : 9f, conifer ? 20f : 16f,
                                               (s - 0.7f) / 0.9f);
                     float scale = Mathf.Clamp(target / Mathf.Max(1f, srcTree.Bounds.size.y), 0.35f, 1.6f);
-                    _nature.Add(srcTree, near, Matrix4x4.TRS(ground - Vector3.up * 0.3f,
+                    _nature.Add(srcTree, far, Matrix4x4.TRS(ground - Vector3.up * 0.3f,
                         rot, Vector3.one * scale));
                 }
                 else if (conifer)
