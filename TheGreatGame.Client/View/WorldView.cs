@@ -1012,13 +1012,13 @@ namespace TheGreatGame.Client.View
                 {
                     // A stand of trees on its own patch of ground.
                     _buildings.Add(Art.Cube, Dimmed(110, 120, 60), at + Vector3.up * 0.1f, rot, new Vector3(28, 0.2f, 28));
-                    var green = Dimmed(90, 70, 110);
+                    var foliage = Dimmed(90, 70, 110);
                     for (int i = 0; i < 16; i++)
                     {
                         var tree = at + rot * new Vector3(i % 4 * 6.5f - 10, 0, i / 4 * 6.5f - 10);
                         _buildings.Add(Art.Cylinder, Dimmed(92, 66, 44), tree + Vector3.up * 1f, Quaternion.identity,
                                        new Vector3(0.4f, 1f, 0.4f));
-                        _buildings.Add(Art.Sphere, Art.Foliage(green, -0.5f), tree + Vector3.up * 2.6f, Quaternion.identity, Vector3.one * 2.8f);
+                        _buildings.Add(Art.Sphere, Art.Foliage(foliage, -0.5f), tree + Vector3.up * 2.6f, Quaternion.identity, Vector3.one * 2.8f);
                     }
                     break;
                 }
@@ -1332,15 +1332,15 @@ namespace TheGreatGame.Client.View
                         if (u <= 0f) continue;
                         bool moving = u < 1f && length > 2f;
                         float dist = u * length;
-                        var spoken = route.PointAt(dist, out var tangent);
+                        var point = route.PointAt(dist, out var tangent);
                         var pace = tangent * (coming ? 1f : -1f);
                         // Keep to one side of the way, less so near the ends.
                         float sway = (0.9f + 0.9f * ph)
                                    * Mathf.Clamp01(Mathf.Min(dist, length - dist) / 4f);
                         if (pace.sqrMagnitude > 0.0001f)
-                            spoken += Vector3.Cross(Vector3.up, pace.normalized) * sway;
+                            point += Vector3.Cross(Vector3.up, pace.normalized) * sway;
 
-                        at = Land.OnGround(spoken);
+                        at = Land.OnGround(point);
                         if ((at - camera).sqrMagnitude > near) continue;
                         float height = p.IsWorker ? 1.0f : 0.65f;
                         // At night only those on the move are out.
