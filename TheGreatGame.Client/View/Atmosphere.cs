@@ -197,8 +197,8 @@ namespace TheGreatGame.Client.View
                 Color.Lerp(new Color(0.7f, 0.82f, 0.93f), new Color(1f, 0.58f, 0.32f), rise * 0.8f), day);
             Color skyGround = Color.Lerp(new Color(0.05f, 0.06f, 0.08f), new Color(0.3f, 0.27f, 0.22f), day);
 
-            float distance = night > 0.5f ? Mathf.Max(25f, -sunAngle) : Mathf.Max(sunAngle, 2f);
-            _sun.transform.rotation = Quaternion.Euler(distance, night > 0.5f ? sunHeading + 180f : sunHeading, 0f);
+            float elevation = night > 0.5f ? Mathf.Max(25f, -sunAngle) : Mathf.Max(sunAngle, 2f);
+            _sun.transform.rotation = Quaternion.Euler(elevation, night > 0.5f ? sunHeading + 180f : sunHeading, 0f);
             _sun.color = Color.Lerp(sunColor, moonLight, night);
             _sun.intensity = night > 0.5f ? 0.42f : sunIntensity;
 

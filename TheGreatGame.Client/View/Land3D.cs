@@ -155,7 +155,7 @@ namespace TheGreatGame.Client.View
             float mass = 0.3f + Mathf.PerlinNoise(x * 0.0011f + 40.2f, z * 0.0011f + 9.6f);
             h += band * (30f + 340f * mass * Ridged(x, z));
 
-            float townMinDist = 0f;
+            float terrace = 0f;
 
             foreach (var (center, river, lake) in _towns)
             {
@@ -179,10 +179,10 @@ namespace TheGreatGame.Client.View
                     h = Mathf.Lerp(h, WaterLevel - 16f, lt);
                 }
 
-                townMinDist = Mathf.Max(townMinDist, Mathf.Clamp01(1f - (d2 - TownRadius) / TownBlend));
+                terrace = Mathf.Max(terrace, Mathf.Clamp01(1f - (d2 - TownRadius) / TownBlend));
             }
 
-            h = Mathf.Lerp(h, TownGround, townMinDist);
+            h = Mathf.Lerp(h, TownGround, terrace);
 
             if (_river.Count > 1)
             {
