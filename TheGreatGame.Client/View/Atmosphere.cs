@@ -158,7 +158,7 @@ namespace TheGreatGame.Client.View
             if (speed > 0f) _pace = speed;
             SecondsPerDay = session == null
                 ? DayLengthSeconds
-                : 180f / _pace * (1f - NightShare) / (Dusk - Dawn);
+                : GameSession.SecondsPerDay / _pace * (1f - NightShare) / (Dusk - Dawn);
             {
                 // Ветер меняется: то сильнее, то стихает, и без однообразия. Медленный шум поверх
                 // синуса; направление — общее с облаками, чтобы листва шла туда же.

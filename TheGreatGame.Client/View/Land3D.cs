@@ -286,7 +286,7 @@ namespace TheGreatGame.Client.View
             sea.name = "Water";
             Object.Destroy(sea.GetComponent<Collider>());
             sea.transform.SetParent(parent, false);
-            sea.transform.position = new Vector3((Min.x + Max.x) / 2, 0, (Min.z + Max.z) / 2);
+            sea.transform.position = new Vector3((Min.x + Max.x) / 2, WaterLevel, (Min.z + Max.z) / 2);
             sea.transform.localScale = new Vector3((Max.x - Min.x) / 10f, 1f, (Max.z - Min.z) / 10f);
             var wmr = sea.GetComponent<MeshRenderer>();
             wmr.sharedMaterial = new Material(Resources.Load<Shader>("Shaders/Water"));

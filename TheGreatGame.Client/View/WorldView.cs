@@ -1257,7 +1257,7 @@ namespace TheGreatGame.Client.View
                 ? kit.Soldiers : folk;
             bool crowds = folk != null && folk.Length > 0;
             var camera = _camera != null ? _camera.transform.position : Vector3.zero;
-            float near = 250000f;    // PeopleDistance squared
+            float near = PeopleDistance * PeopleDistance;
             foreach (var s in Game.World.Settlements)
             {
                 var t = _towns[s];
