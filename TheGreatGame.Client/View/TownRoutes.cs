@@ -66,8 +66,7 @@ public sealed class TownRoutes
                 cuts.Sort((x, y) => x.along.CompareTo(y.along));
                 foreach (var (_, at) in cuts)
                 {
-                    int next = Node(at);
-                    last = Link(last, next);
+                    last = Link(last, Node(at));
                 }
                 last = Link(last, Node(polylines[i][p]));
             }
