@@ -378,7 +378,7 @@ namespace TheGreatGame.Client.UI
         private void RefreshAdvice()
         {
             _advice.Clear();
-            var advice = Game.Player.Epoch <= 2 ? Advisor.For(Game.Player) : null;
+            var advice = Game.Player.Epoch <= Advisor.LastAdvisedEpoch ? Advisor.For(Game.Player) : null;
             if (advice == null || advice.Count == 0 || _current >= 0 || (_rig != null && _rig.Mode == ViewMode.Lord))
             { _advice.style.display = DisplayStyle.None; return; }
             _advice.style.display = DisplayStyle.Flex;
@@ -703,9 +703,9 @@ namespace TheGreatGame.Client.UI
             if (town == null) { Inspect(null, null); return; }
             var spot = town.SpotOf(hit);
             var subject = town.Plan.PlotAt(spot)?.Occupant;
-            if (subject == null && spot.Length < 22f) subject = Landmark.Seat;
-            else if (subject == null && Mathf.Abs(spot.X - TownPlan.Market.X) < 21f && Mathf.Abs(spot.Z) < 22f) subject = Landmark.Market;
-            else if (subject == null && spot.DistanceTo(TownPlan.Camp) < 28f) subject = town.Settlement;
+            if (subject == null && spot.Length < TownPlan.SeatRadius) subject = Landmark.Seat;
+            else if (subject == null && Mathf.Abs(spot.X - TownPlan.Market.X) < TownPlan.MarketHalfLength && Mathf.Abs(spot.Z) < TownPlan.MarketHalfWidth) subject = Landmark.Market;
+            else if (subject == null && spot.DistanceTo(TownPlan.Camp) < TownPlan.CampRadius) subject = town.Settlement;
             Inspect(town.Settlement, subject);
         }
 
@@ -730,13 +730,13 @@ namespace TheGreatGame.Client.UI
                         overlay.Rect(at, Vector3.right, 0.9f, 0.9f, new Color(1f, 0.85f, 0.4f, 0.7f), 0.2f);
                     break;
                 case Landmark.Seat:
-                    overlay.Rect(layout.Keep, Vector3.right, 22f, 22f, gold);
+                    overlay.Rect(layout.Keep, Vector3.right, TownPlan.SeatRadius, TownPlan.SeatRadius, gold);
                     break;
                 case Landmark.Market:
-                    overlay.Rect(layout.Market, Vector3.right, 21f, 22f, gold);
+                    overlay.Rect(layout.Market, Vector3.right, TownPlan.MarketHalfLength, TownPlan.MarketHalfWidth, gold);
                     break;
                 case Settlement:
-                    overlay.Rect(layout.Camp, Vector3.right, 28f, 28f, gold);
+                    overlay.Rect(layout.Camp, Vector3.right, TownPlan.CampRadius, TownPlan.CampRadius, gold);
                     break;
                 default:
                     var site = _inspector.Subject as ConstructionSite;
