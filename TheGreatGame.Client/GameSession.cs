@@ -112,7 +112,7 @@ namespace TheGreatGame.Client
             while (_history.Count > HistoryDays) { _history.Dequeue(); _treasury.Dequeue(); }
             World.Step();
             StepMs = (float)clock.Elapsed.TotalMilliseconds;
-            var day = new float[34];
+            var day = new float[ResourceInfo.Count];
             foreach (var r in ResourceInfo.All) day[(int)r] = Player.Market.Price(r);
             _prices.Add(day);
             if (_prices.Count > PriceHistoryDays) _prices.RemoveAt(0);

@@ -664,7 +664,7 @@ namespace TheGreatGame.Client.UI
         {
             Header("road", "Дорога", "Кликайте по карте, отмечая повороты. Точка рядом с дорогой примыкает к ней.");
             float cost = Planner.RoadCost(_road);
-            float length = cost / 0.1f;
+            float length = cost / Planner.RoadCostPerMetre;
             Section("Дорога");
             _sideBody.Add(UiKit.IconText("road", "Длина " + length.ToString("0") + " м, точек " + _road.Count, "side-cost"));
             _sideBody.Add(UiKit.IconText("coins", UiKit.Coins(cost) + " монет", "side-cost"));

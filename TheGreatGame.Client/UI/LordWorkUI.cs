@@ -113,7 +113,7 @@ namespace TheGreatGame.Client.UI
 
         private void Work(LordAvatar lord)
         {
-            float day = Time.deltaTime * GameSession.Speeds[Game.SpeedIndex] / 180f;
+            float day = Time.deltaTime * GameSession.Speeds[Game.SpeedIndex] / GameSession.SecondsPerDay;
             switch (_doing)
             {
                 case Job.Build:
