@@ -243,7 +243,7 @@ namespace TheGreatGame.Client.UI {
         }
 
         private void ShowSeat() {
-            Head(Town.Epoch >= 4 ? "castle" : Town.Epoch >= 3 ? "keep" : "tent",
+            Head(Town.Epoch >= Epochs.Max ? "castle" : Town.Epoch >= 3 ? "keep" : "tent",
                 Mine ? "Ваша резиденция" : "Резиденция лорда",
                 "Эпоха «" + Epochs.Name(Town.Epoch) + "». Шатёр, усадьба, башня и замок сменяют друг друга с эпохами.");
             Line("coins", "Казна: " + UiKit.Coins(Town.Treasury));

@@ -84,10 +84,10 @@ namespace TheGreatGame.Client.UI.Panels
 
         private string WhyNot(Settlement other)
         {
-            if (World.Day - Town.LastRaidMade < 30)
-                return "войско отдыхает ещё " + (30 - (World.Day - Town.LastRaidMade)) + " дн.";
+            if (World.Day - Town.LastRaidMade < Warfare.RaidCooldownDays)
+                return "войско отдыхает ещё " + (Warfare.RaidCooldownDays - (World.Day - Town.LastRaidMade)) + " дн.";
             if (Town.Epoch > other.Epoch) return "нельзя первым бить отставших";
-            if (Town.Epoch == other.Epoch && Town.Epoch == 1) return "основатели не нападают друг на друга";
+            if (Town.Epoch == other.Epoch && Town.Epoch == Epochs.Founding) return "основатели не нападают друг на друга";
             return "нельзя";
         }
 

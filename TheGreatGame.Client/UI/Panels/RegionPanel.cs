@@ -103,6 +103,6 @@ public sealed class RegionPanel : Panel
 
         _towns.Sync(World.Settlements);
         _caravans.Sync(World.Caravans);
-        _wars.Sync(World.Wars.Where(w => World.Day - w.LastBattleDay <= 120));
+        _wars.Sync(World.Wars.Where(w => World.Day - w.LastBattleDay <= Warfare.GrudgeDays));
     }
 }
