@@ -1015,13 +1015,13 @@ namespace TheGreatGame.Client.UI
             foreach (var land in GameSession.Instance.World.Settlements)
                 foreach (var site in land.Sites)
                     if (site.Def is not ClearingDef && site.Def is not WorkplaceDef { IsExtraction: true }
-                        && (pick == null || (float)site.LaborDone / site.Def.LaborDays > (float)pick.LaborDone / pick.Def.LaborDays))
+                        && (pick == null || site.LaborDone / site.Def.LaborDays > pick.LaborDone / pick.Def.LaborDays))
                     { pick = site; town = land; }
             if (pick == null) { Debug.Log("[Shots] no building site to show"); yield break; }
             var layout = _world.Town(town);
             var plot = pick.Replaces != null ? layout.PlotOf(pick.Replaces, pick.Replaces.Def) : layout.PlotOf(pick, pick.Def);
             _rig.Frame(_world.Land.OnGround(plot) + Vector3.up * 3f, yaw: 220f, pitch: 24f, distance: 32f);
-            Debug.Log($"[Shots] site {pick.Name} at {town.Name}, {(float)pick.LaborDone / pick.Def.LaborDays:P0} done, ready {pick.Ready}");
+            Debug.Log($"[Shots] site {pick.Name} at {town.Name}, {pick.LaborDone / pick.Def.LaborDays:P0} done, ready {pick.Ready}");
             yield return Shoot(scene, path, frames);
         }
 

@@ -78,7 +78,7 @@ namespace TheGreatGame.Client.UI.Panels
 
         private void Update(Table<Workplace>.Cells c, Workplace w)
         {
-            c.Labels[0].text = ((BuildingDef)w.Def).Name;
+            c.Labels[0].text = w.Def.Name;
 
             // Who holds it: the lord, or a leaseholder, and on what terms.
             if (w.Lease == null)
@@ -133,7 +133,7 @@ namespace TheGreatGame.Client.UI.Panels
                             "Работают " + s.EmployedCount + " из " + s.WorkerCount +
                             ", средняя оплата " + s.PrevailingWage.ToString("0.0") + ".";
             _table.Sync(s.Workplaces.OrderBy(w => w.Lease == null ? 0 : w.Lease.Owned ? 2 : 1)
-                                    .ThenBy(w => ((BuildingDef)w.Def).Name));
+                                    .ThenBy(w => w.Def.Name));
         }
     }
 }

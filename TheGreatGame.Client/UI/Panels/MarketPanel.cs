@@ -78,18 +78,18 @@ namespace TheGreatGame.Client.UI.Panels
             var price = market.Price(r);
 
             c.Row.EnableInClassList("picked", r == _picked);
-            ((Label)c.Labels[0]).text = ResourceInfo.DisplayName(r);
-            ((Label)c.Labels[1]).text = price.ToString("0.00", UiKit.Ru);
+            c.Labels[0].text = ResourceInfo.DisplayName(r);
+            c.Labels[1].text = price.ToString("0.00", UiKit.Ru);
             var rel = price / merch.BasePrice(r) - 1f;
-            ((Label)c.Labels[2]).text = (rel >= 0 ? "+" : "−") + UiKit.Pct(System.Math.Abs(rel));
-            ((VisualElement)c.Labels[2]).EnableInClassList("good", rel < -0.15f);
-            ((VisualElement)c.Labels[2]).EnableInClassList("bad", rel > 0.15f);
-            ((Label)c.Labels[3]).text = UiKit.Num(market.Supply(r));
-            ((Label)c.Labels[4]).text = UiKit.Num(market.Demand(r));
-            ((Label)c.Labels[5]).text = UiKit.Num(market.Sold(r));
-            ((Label)c.Labels[6]).text = market.Imported(r) > 0.05f ? UiKit.Num(market.Imported(r)) : "";
-            ((Label)c.Labels[7]).text = market.Exported(r) > 0.05f ? UiKit.Num(market.Exported(r)) : "";
-            ((Label)c.Labels[8]).text = UiKit.Num(Town.Stock[r]);
+            c.Labels[2].text = (rel >= 0 ? "+" : "−") + UiKit.Pct(System.Math.Abs(rel));
+            c.Labels[2].EnableInClassList("good", rel < -0.15f);
+            c.Labels[2].EnableInClassList("bad", rel > 0.15f);
+            c.Labels[3].text = UiKit.Num(market.Supply(r));
+            c.Labels[4].text = UiKit.Num(market.Demand(r));
+            c.Labels[5].text = UiKit.Num(market.Sold(r));
+            c.Labels[6].text = market.Imported(r) > 0.05f ? UiKit.Num(market.Imported(r)) : "";
+            c.Labels[7].text = market.Exported(r) > 0.05f ? UiKit.Num(market.Exported(r)) : "";
+            c.Labels[8].text = UiKit.Num(Town.Stock[r]);
 
             foreach (var label in c.Slots[9].Query<Label>(className: "stepper-value").ToList())
                 label.text = UiKit.Num(Town.Policy.Reserve(r));
