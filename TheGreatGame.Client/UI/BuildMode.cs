@@ -380,7 +380,7 @@ namespace TheGreatGame.Client.UI
             if (!free)
             {
                 float best = float.MaxValue;
-                Spot heading = cursor;
+                Spot nearest = cursor;
                 Spot axis = new Spot(1, 0);
                 float width = 6f;
 
@@ -388,10 +388,10 @@ namespace TheGreatGame.Client.UI
                 {
                     for (int i = 1; i < road.Points.Count; i++)
                     {
-                        float d = cursor.DistanceToSegment(road.Points[i - 1], road.Points[i], out var toward);
+                        float d = cursor.DistanceToSegment(road.Points[i - 1], road.Points[i], out var near);
                         if (d >= best) continue;
                         best = d;
-                        heading = toward;
+                        nearest = near;
                         Spot along = road.Points[i] - road.Points[i - 1];
                         axis = along * (1f / Mathf.Max(along.Length, 0.001f));
                         width = road.Width;
@@ -403,13 +403,13 @@ namespace TheGreatGame.Client.UI
                 {
                     float rotation = Mathf.Atan2(axis.Z, axis.X) * Mathf.Rad2Deg;
                     if (Mathf.Abs(Mathf.DeltaAngle(rotation, _angle)) > 90f) rotation += 180f;
-                    return (heading, rotation);
+                    return (nearest, rotation);
                 }
                 if (best < being.HalfLength * 2f + 25f)
                 {
-                    Spot to = (cursor - heading) * (1f / Mathf.Max(best, 0.001f));
+                    Spot to = (cursor - nearest) * (1f / Mathf.Max(best, 0.001f));
                     float rotation = Mathf.Atan2(to.Z, to.X) * Mathf.Rad2Deg;
-                    return (heading + to * (being.HalfLength + width / 2f + 1f), rotation);
+                    return (nearest + to * (being.HalfLength + width / 2f + 1f), rotation);
                 }
             }
             return (cursor, _angle);
