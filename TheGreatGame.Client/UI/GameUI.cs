@@ -237,9 +237,9 @@ namespace TheGreatGame.Client.UI
             var camera = Camera.main;
             if (camera == null)
             {
-                var existing = new GameObject("Main Camera") { tag = "MainCamera" };
-                camera = existing.AddComponent<Camera>();
-                existing.AddComponent<AudioListener>();
+                var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+                camera = cameraObject.AddComponent<Camera>();
+                cameraObject.AddComponent<AudioListener>();
             }
             camera.farClipPlane = 9000f;
             camera.nearClipPlane = 0.5f;
@@ -898,10 +898,10 @@ namespace TheGreatGame.Client.UI
             for (int f = 0; f < frames; f++) yield return null;
             Save(scene, ui, System.IO.Path.Combine(directory, "05a-build-block.png"));
             // A free plot as well, for the most comfortable house the town has unlocked.
-            var cheap = Catalog.Houses.Where(Game.Player.IsUnlocked).OrderBy(h => h.Comfort).LastOrDefault();
-            if (cheap != null)
+            var best = Catalog.Houses.Where(Game.Player.IsUnlocked).OrderBy(h => h.Comfort).LastOrDefault();
+            if (best != null)
             {
-                _build.Choose(cheap);
+                _build.Choose(best);
                 var free = Game.Player.Plan.FreePlot(BlockKind.Homes);
                 _build.FakePointer = free == null ? null : town.At(free.At);
                 _rig.Frame(free == null ? town.Center : town.At(free.At), 210f, 55f, 220f);
@@ -1012,11 +1012,11 @@ namespace TheGreatGame.Client.UI
         {
             ConstructionSite pick = null;
             Settlement town = null;
-            foreach (var land in GameSession.Instance.World.Settlements)
-                foreach (var site in land.Sites)
+            foreach (var s in GameSession.Instance.World.Settlements)
+                foreach (var site in s.Sites)
                     if (site.Def is not ClearingDef && site.Def is not WorkplaceDef { IsExtraction: true }
                         && (pick == null || site.LaborDone / site.Def.LaborDays > pick.LaborDone / pick.Def.LaborDays))
-                    { pick = site; town = land; }
+                    { pick = site; town = s; }
             if (pick == null) { Debug.Log("[Shots] no building site to show"); yield break; }
             var layout = _world.Town(town);
             var plot = pick.Replaces != null ? layout.PlotOf(pick.Replaces, pick.Replaces.Def) : layout.PlotOf(pick, pick.Def);
