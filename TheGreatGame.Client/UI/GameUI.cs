@@ -1035,10 +1035,8 @@ namespace TheGreatGame.Client.UI
         private static System.Collections.IEnumerator Shoot(RenderTexture scene, string path, int frames)
         {
             for (int i = 0; i < frames; i++) yield return null;
-            // Thirty more frames before the picture, timed.
-            float started = Time.realtimeSinceStartup;
+            // Thirty more frames before the picture.
             for (int i = 0; i < 30; i++) yield return null;
-            _ = (Time.realtimeSinceStartup - started) * 1000f / 30f;
             var shot = Read(scene);
             System.IO.File.WriteAllBytes(path, shot.EncodeToPNG());
             Object.Destroy(shot);
