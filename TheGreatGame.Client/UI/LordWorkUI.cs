@@ -10,7 +10,7 @@ using UnityEngine.UIElements;
 namespace TheGreatGame.Client.UI
 {
     /// <summary>
-    /// Работа короля своими руками: E — помочь на стройке, рубить лес
+    /// Работа лорда своими руками: E — помочь на стройке, рубить лес
     /// или ловить рыбу; итоги пишутся в трудовой доклад.
     /// </summary>
     public sealed class LordWorkUI
