@@ -22,13 +22,13 @@ namespace TheGreatGame.Sim.Systems
 
             if (ResourceInfo.IsStaple(r)) return Math.Min(bellyLeft, purse / price);
 
-            Need seasoning = Needs.FineFood(r);
-            if (seasoning != null)
+            Need fineFood = Needs.FineFood(r);
+            if (fineFood != null)
             {
-                if (seasoning.Epoch > s.Epoch) return 0f;
+                if (fineFood.Epoch > s.Epoch) return 0f;
                 // Сначала откладывают на основную еду, остаток — на разницу в цене.
                 float fill = price > staple ? Math.Max(0f, purse - bellyLeft * staple) / (price - staple) : purse / price;
-                return Math.Min(Math.Min(food * seasoning.Amount, bellyLeft), fill);
+                return Math.Min(Math.Min(food * fineFood.Amount, bellyLeft), fill);
             }
 
             Need comfort = Needs.Comfort(r);
