@@ -34,7 +34,7 @@ namespace TheGreatGame.Sim.Systems
             int bought = 0;
             for (int k = 0; k < howMany; k++)
             {
-                WorkplaceDef def = BestPlot(s, buyer);
+                WorkplaceDef def = BestWorkplace(s, buyer);
                 if (def == null) break;
                 if (world.StartPrivateConstruction(s, buyer, def, s.Policy.ConstructionWage) == null) break;
                 bought++;
@@ -53,7 +53,7 @@ namespace TheGreatGame.Sim.Systems
         }
 
         // Самая доходная мастерская, которую можно поставить на участке, если сырьё для неё продаётся.
-        private static WorkplaceDef BestPlot(Settlement s, Household buyer)
+        private static WorkplaceDef BestWorkplace(Settlement s, Household buyer)
         {
             WorkplaceDef best = null;
             float bestMargin = s.PrevailingWage;     // выгоднее, чем работать по найму
