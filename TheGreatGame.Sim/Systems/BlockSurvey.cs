@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace TheGreatGame.Sim.Systems;
 
-/// <summary>The result of surveying a lot for building.</summary>
+/// <summary>The result of surveying a block for building.</summary>
 public sealed class BlockSurvey
 {
     /// <summary>Inside the lord's own walls.</summary>
@@ -11,10 +11,10 @@ public sealed class BlockSurvey
     public bool Linked;
     public bool Affordable;
     public float Cost;
-    /// <summary>The walk to an existing house.</summary>
+    /// <summary>The length of the lane that links the block to the roads.</summary>
     public float LinkLength;
     public List<Spot>? Link;
-    /// <summary>How far along the street network the place is from the market.</summary>
+    /// <summary>How far the nearer end of the block's street is from the market.</summary>
     public float ToMarket;
     public string? Problem;
 
