@@ -55,8 +55,8 @@ public static class Migration
         float openShare = (float)offers.Count / adults;
 
         // Necessities, valued at this settlement's price.
-        float livelihood = Math.Max(0.01f, h.FoodNeed * s.StaplePrice);
-        float income = Wellbeing.IncomeScore(expected, livelihood);
+        float livingCost = Math.Max(0.01f, h.FoodNeed * s.StaplePrice);
+        float income = Wellbeing.IncomeScore(expected, livingCost);
         float food = s.FoodSecurity;
         float mood = s.Households.Count > 0 ? s.AverageSatisfaction : 0.5f;
 
