@@ -162,24 +162,24 @@ public static class Markets
 
     private static float OpenGranary(Settlement s, Resource r, float shortfall, List<(IMarketSeller, float)> asks)
     {
-        float stock = 0f;
+        float offered = 0f;
         int i = -1;
         for (int j = 0; j < asks.Count; j++)
         {
             if (ReferenceEquals(asks[j].Item1, s))
             {
                 i = j;
-                stock = asks[j].Item2;
+                offered = asks[j].Item2;
             }
         }
-        float released = Math.Min(shortfall, s.Stock[r] - LordWorkshopNeed(s, r) - stock);
+        float released = Math.Min(shortfall, s.Stock[r] - LordWorkshopNeed(s, r) - offered);
         if (released <= MinTrade)
         {
             return 0f;
         }
         if (i >= 0)
         {
-            asks[i] = (s, stock + released);
+            asks[i] = (s, offered + released);
         }
         else
         {
