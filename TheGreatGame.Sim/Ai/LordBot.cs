@@ -317,8 +317,8 @@ namespace TheGreatGame.Sim.Ai
         /// </summary>
         private static float MarginalValue(World world, Settlement s, WorkplaceDef def)
         {
-            float home = def.IsExtraction ? s.Land.Richness(def.Output) : 1f;
-            float proceeds = def.OutputPerWorker * home * Worth(world, s, def.Output) + def.CoinsPerWorker;
+            float richness = def.IsExtraction ? s.Land.Richness(def.Output) : 1f;
+            float proceeds = def.OutputPerWorker * richness * Worth(world, s, def.Output) + def.CoinsPerWorker;
             foreach (var i in def.InputsPerWorker) proceeds -= i.Amount * s.Market.Price(i.Resource);
             return proceeds;
         }
