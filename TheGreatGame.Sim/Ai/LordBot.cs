@@ -248,7 +248,7 @@ namespace TheGreatGame.Sim.Ai
         {
             if (_obrokShare <= 0f) return;
             bool treasuryLow = s.Treasury < 300f;
-            bool kept = treasuryLow;
+            bool offerRipest = treasuryLow;
             Workplace ripest = null;
             foreach (var w in s.Workplaces)
             {
@@ -258,11 +258,11 @@ namespace TheGreatGame.Sim.Ai
                 {
                     // An open offer is withdrawn once the treasury has recovered.
                     if (!treasuryLow) w.OfferedForLease = false;
-                    kept = false;
+                    offerRipest = false;
                 }
                 else if (ripest == null || w.Workers.Count * w.Wage > ripest.Workers.Count * ripest.Wage) ripest = w;
             }
-            if (kept && ripest != null) Offer(ripest);
+            if (offerRipest && ripest != null) Offer(ripest);
         }
 
         private void Offer(Workplace w)
