@@ -12,7 +12,7 @@ namespace TheGreatGame.Sim
         public readonly int Id;
         public readonly BlockKind Kind;
 
-        /// <summary>Where the strip starts on the ground.</summary>
+        /// <summary>Where the middle of the strip lies on the ground.</summary>
         public readonly Spot At;
 
         /// <summary>The street the plots stand along, as a unit direction. The two sides face it.</summary>
