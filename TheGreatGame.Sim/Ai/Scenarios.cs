@@ -54,8 +54,8 @@ public static class Scenarios
         // a fishery otherwise.
         WorkplaceDef flagship = s.Land.Richness(Resource.Grain) >= s.Land.Richness(Resource.Fish)
             ? Catalog.Farm : Catalog.Fishery;
-        var farm = world.AddWorkplace(s, flagship, s.Policy.DefaultWage);
-        Planner.Settle(world, s, farm, flagship);
+        var food = world.AddWorkplace(s, flagship, s.Policy.DefaultWage);
+        Planner.Settle(world, s, food, flagship);
         if (s.Land.Has(Resource.Wood))
         {
             var wood = world.AddWorkplace(s, Catalog.Woodcutter, s.Policy.DefaultWage);
