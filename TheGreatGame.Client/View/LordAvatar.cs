@@ -157,7 +157,7 @@ namespace TheGreatGame.Client.View
             if (move.sqrMagnitude > 0.01f)
             {
                 var want = Quaternion.LookRotation(yaw * move.normalized);
-                transform.rotation = Quaternion.Slerp(transform.rotation, want, RunSpeed * Time.unscaledDeltaTime);
+                transform.rotation = Quaternion.Slerp(transform.rotation, want, 12f * Time.unscaledDeltaTime);
             }
 
             _fall = _body.isGrounded ? 1f : _fall + Gravity * Time.unscaledDeltaTime;
