@@ -444,7 +444,7 @@ namespace TheGreatGame.Client.View
             var treePacks = PackPlants(kit?.Trees, b => CrownStandIn(b, leaves[1], trunk));
             var bushPacks = PackPlants(kit?.Bushes, b => Nothing);
 
-            var rocks = new List<(Model lod0, Model lod1)>();
+            var rocks = new List<(Model near, Model far)>();
             if (kit != null && kit.Rocks != null)
                 foreach (var r in kit.Rocks)
                 {
@@ -538,7 +538,7 @@ namespace TheGreatGame.Client.View
 
         /// <summary>Each plant prefab at its second level of detail, paired with a stand-in
         /// built from its bounds.</summary>
-        static List<(Model lod0, Model lod1)> PackPlants(GameObject[] prefabs, System.Func<Bounds, Model> standIn)
+        static List<(Model near, Model far)> PackPlants(GameObject[] prefabs, System.Func<Bounds, Model> standIn)
         {
             var packs = new List<(Model, Model)>();
             if (prefabs == null) return packs;
