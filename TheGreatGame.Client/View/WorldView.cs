@@ -1323,8 +1323,8 @@ namespace TheGreatGame.Client.View
 
                         var route = WalkOf(p, routes, t, inside, at);
                         float length = route.Length;
-                        float duration = Mathf.Max(1.05f + 0.55f * jz, length / (0.20f * day));
-                        float span = length / duration / day;
+                        float speed = Mathf.Max(1.05f + 0.55f * jz, length / (0.20f * day));
+                        float span = length / speed / day;
                         bool coming = now < back;
                         float u = coming
                             ? Mathf.Clamp01((now - leave) / Mathf.Max(span, 0.0001f))
@@ -1357,8 +1357,8 @@ namespace TheGreatGame.Client.View
                         {
                             var crowd = guard ? soldiers[p.Id % soldiers.Length] : folk[p.Id % folk.Length];
                             if (night && !moving) continue;
-                            float cycle = moving && play ? crowd.Cycles(duration) : 0f;
-                            float footShare = 0.5f * duration / Mathf.Max(length, 0.001f);
+                            float cycle = moving && play ? crowd.Cycles(speed) : 0f;
+                            float footShare = 0.5f * speed / Mathf.Max(length, 0.001f);
                             // Turning into the walk at the start and out of it at the end.
                             float engage = moving ? Mathf.SmoothStep(0f, 1f,
                                 Mathf.Min(u, 1f - u) / footShare) : 0f;
