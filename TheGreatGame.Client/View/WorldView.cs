@@ -1257,7 +1257,7 @@ namespace TheGreatGame.Client.View
                 ? kit.Soldiers : folk;
             bool crowds = folk != null && folk.Length > 0;
             var camera = _camera != null ? _camera.transform.position : Vector3.zero;
-            float near = PeopleDistance * PeopleDistance;
+            float farthestSq = PeopleDistance * PeopleDistance;
             foreach (var s in Game.World.Settlements)
             {
                 var t = _towns[s];
@@ -1341,7 +1341,7 @@ namespace TheGreatGame.Client.View
                             point += Vector3.Cross(Vector3.up, pace.normalized) * sway;
 
                         at = Land.OnGround(point);
-                        if ((at - camera).sqrMagnitude > near) continue;
+                        if ((at - camera).sqrMagnitude > farthestSq) continue;
                         float height = p.IsWorker ? 1.0f : 0.65f;
                         // At night only those on the move are out.
                         if (!night || moving) _drawn.Add((p, s, at));
