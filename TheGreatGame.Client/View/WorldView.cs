@@ -920,10 +920,10 @@ namespace TheGreatGame.Client.View
             }
             else
             {
-                var wall = model.Bounds;
-                Smoke(m.MultiplyPoint3x4(new Vector3(wall.center.x + wall.extents.x * 0.3f,
-                                                      wall.max.y,
-                                                      wall.center.z + wall.extents.z * 0.3f)),
+                var b = model.Bounds;
+                Smoke(m.MultiplyPoint3x4(new Vector3(b.center.x + b.extents.x * 0.3f,
+                                                      b.max.y,
+                                                      b.center.z + b.extents.z * 0.3f)),
                       size, darkness, puffs);
             }
         }
